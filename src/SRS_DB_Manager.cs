@@ -36,7 +36,7 @@ namespace ZENVIVIK
 
                 // This string has no Initial Catalog, so the commands run in the login's default
                 // database.
-                string SqlConnectionString = String.Format("Data Source='{0}';User Id={1};Password={2};Integrated Security={3};Asynchronous Processing=True", SQLServerName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
+                string SqlConnectionString = String.Format("Data Source='{0}';User Id={1};Password={2};Integrated Security={3}", SQLServerName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
                 using (SqlConnection SQLConnection = new SqlConnection(SqlConnectionString))
                 {
                     SQLConnection.Open();
@@ -75,7 +75,7 @@ namespace ZENVIVIK
                                 // matched the name under its own collation.
                                 if (SRSDBName == reader[0].ToString())
                                 {
-                                    BELMEVELNewSQLConnString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity);
+                                    BELMEVELNewSQLConnString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity);
                                     break;
                                 }
 
@@ -205,7 +205,7 @@ namespace ZENVIVIK
         {
             try
             {
-                string BELMEVELNewSQLConnString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True", SQLServerName, DBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
+                string BELMEVELNewSQLConnString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}", SQLServerName, DBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
                 // The SRSReportLog name is checked in DBName, not in the report database.
                 if (CheckIfTableexist("SRSReportLog", BELMEVELNewSQLConnString) == true)
                 {
@@ -238,7 +238,7 @@ namespace ZENVIVIK
         {
             try
             {                
-                using (SqlConnection SQLConnection = new SqlConnection(String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True", SQLServerName, DBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services"))
+                using (SqlConnection SQLConnection = new SqlConnection(String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}", SQLServerName, DBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services"))
                 {
 
                     SQLConnection.Open();
@@ -281,7 +281,7 @@ namespace ZENVIVIK
             try
             {
                
-                    string BELMEVELNewSQLConnString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
+                    string BELMEVELNewSQLConnString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
                     // Errors here and in the inner overload are swallowed, so a failed drop is
                     // silent.
                     DropReportTables(StrGUID, BELMEVELNewSQLConnString);
@@ -369,7 +369,7 @@ namespace ZENVIVIK
             {
                 // Settings go through static fields, so two calls close together can let the
                 // second overwrite the first before the thread reads them.
-                CleanUpConnectionString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4};Asynchronous Processing=True", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
+                CleanUpConnectionString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
                 CleanUpOpeatorCode = BELMEVELOpeator;
                 // Cleanup runs on its own thread, so the caller is not blocked, and failures are
                 // never reported back.

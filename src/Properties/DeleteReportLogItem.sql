@@ -1,0 +1,1 @@
+DELETE FROM [dbo].[SRS_ReportLog] WHERE [TableGUID] = N'{0}'
