@@ -345,7 +345,106 @@ namespace ZENVIVIK
 
 
 
+        /// <summary>
+        /// Removes the cover-sheet section, S-Cover-sheet, from the report definition.
+        /// </summary>
+        private void RemoveReportSection()
+        {
+            foreach (CrystalDecisions.ReportAppServer.ReportDefModel.Area area in RCD.ReportDefinition.Areas)
+            {
+                foreach (CrystalDecisions.ReportAppServer.ReportDefModel.Section section in area.Sections)
+                {
+                    if (section.Name == "S-Cover-sheet")
+                    {
+                        RCD.ReportDefController.ReportSectionController.Remove(section);
+                        return;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Colours the report objects of the main report and its subreports after the theme
+        /// document. The theme names CSS classes and their colours, one element a class:
+        /// &lt;Theme&gt;&lt;Class Name="Heading" Color="#1F4E79" /&gt;&lt;/Theme&gt;. A text or
+        /// field object whose CSS class is named takes that class's colour.
+        /// </summary>
+        private void ShowThemeOnReport()
+        {
+            Dictionary<string, System.Drawing.Color> ThemeColors = new Dictionary<string, System.Drawing.Color>();
+            foreach (XmlNode ThemeClass in XmlThemeFile.DocumentElement.SelectNodes("Class"))
+            {
+                ThemeColors[ThemeClass.Attributes["Name"].Value] = System.Drawing.ColorTranslator.FromHtml(ThemeClass.Attributes["Color"].Value);
+            }
+
+            List<ReportDocument> Documents = new List<ReportDocument>();
+            Documents.Add(_ReportDocument);
+            for (int i = 0; i < _ReportDocument.Subreports.Count; i++)
+            {
+                Documents.Add(_ReportDocument.Subreports[i]);
+            }
+
+            System.Drawing.Color ThemeColor;
+            foreach (ReportDocument Document in Documents)
+            {
+                foreach (CrystalDecisions.CrystalReports.Engine.ReportObject ReportObject in Document.ReportDefinition.ReportObjects)
+                {
+                    if (ReportObject.ObjectFormat.CssClass == null || !ThemeColors.TryGetValue(ReportObject.ObjectFormat.CssClass, out ThemeColor))
+                    {
+                        continue;
+                    }
+                    if (ReportObject is CrystalDecisions.CrystalReports.Engine.TextObject)
+                    {
+                        ((CrystalDecisions.CrystalReports.Engine.TextObject)ReportObject).Color = ThemeColor;
+                    }
+                    else if (ReportObject is CrystalDecisions.CrystalReports.Engine.FieldObject)
+                    {
+                        ((CrystalDecisions.CrystalReports.Engine.FieldObject)ReportObject).Color = ThemeColor;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Rewrites the section condition formulas that name SystemInformation, QueryOptions or
+        /// TranslatedText (SetupSectionFormulasSystemInfo). That pass works on the client document
+        /// of the report being set up, which is the report given here.
+        /// </summary>
+        private void ApplyTranslation12(ReportDocument reportDocument)
+        {
+            SetupSectionFormulasSystemInfo();
+        }
+
         #region Translate
+        /// <summary>
+        /// Returns the TranslatedText entry named after the report object, and sets hasUserDefined
+        /// when there is one. Without one it returns an empty string.
+        /// </summary>
+        private string GetUserDefined(string text, string objectName)
+        {
+            string UserDefined;
+            if (objectName != null && TranslatedText.TryGetValue(objectName, out UserDefined))
+            {
+                hasUserDefined = true;
+                return UserDefined;
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Returns the TranslatedText entry for the text, or the text as it was when there is no
+        /// entry or the entry is empty. Every caller passes false for the flag, which selects
+        /// nothing.
+        /// </summary>
+        private string getTranslation(string text, bool flag)
+        {
+            string Translated;
+            if (text != null && TranslatedText.TryGetValue(text, out Translated) && !string.IsNullOrEmpty(Translated))
+            {
+                return Translated;
+            }
+            return text;
+        }
         /// <summary>
         /// Translates each non-empty chart text (title, group, data, footnote, series and subtitle)
         /// and writes all of them back in one modify call. Empty texts are left unchanged.
