@@ -184,11 +184,9 @@ namespace ZENVIVIK
                     // document that is then pointed at the RAS server.
                     ISCDReportClientDocument ClientDoc = RepDoc.ReportClientDocument;
 
-                    object Report = @"C:\Users\ReportUser\AppData\Local\Temp\8f93c67e-fbff-4a6c-b94f-f6b859d1f2e1\tem_abc_analysis_report.rpt";
+                    object Report = FileName;
                     
                     ClientDoc.ReportAppServer = RASServer;
-                    // The report is opened from a fixed path rather than from the template written
-                    // above; any error is swallowed.
                     ClientDoc.Open(ref Report, OpenFreshOption);
                     
                 }
