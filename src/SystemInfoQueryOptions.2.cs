@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using CrystalDecisions.ReportAppServer.ReportDefModel;
 using CrystalDecisions.Shared;
-using Interop.sysproreportingservices;
 
 namespace ZENVIVIK
 {

@@ -9,7 +9,7 @@ using CrystalDecisions.CrystalReports.Engine;
 
 namespace ZENVIVIK
 {
-    public class SystemInfoQueryOptions
+    public partial class SystemInfoQueryOptions
     {
         private Boolean ContainsSubReport(RDC.Section section)
         {

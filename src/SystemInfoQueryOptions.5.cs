@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CrystalDecisions.Shared;
-using CrystalDecisions.ReportSource;
 using CrystalDecisions.ReportAppServer.ReportDefModel;
 using CrystalDecisions.ReportAppServer.Controllers;
 using System.Drawing;

@@ -10,7 +10,6 @@ using sysproreportingservices;
 using CrystalDecisions.ReportAppServer.Controllers;
 using CrystalDecisions.ReportAppServer.ReportDefModel;
 using CrystalDecisions.Shared;
-using CrystalDecisions.ReportSource;
 using System.IO;
 using ReportObject = CrystalDecisions.ReportAppServer.ReportDefModel.ReportObject;
 using ChartObject = CrystalDecisions.ReportAppServer.ReportDefModel.ChartObject;
