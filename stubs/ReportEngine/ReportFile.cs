@@ -59,7 +59,7 @@ namespace ReportEngineStandIn
             XmlDocument doc = new XmlDocument();
             try
             {
-                doc.Load(path);
+                using (System.IO.FileStream stream = System.IO.File.OpenRead(path)) doc.Load(stream);
             }
             catch (XmlException e)
             {
