@@ -4,7 +4,8 @@
 //
 // <Report title="Sales">                           root; title is SummaryInfo.Title
 //   <Table name="xml/Orders" alias="Orders" qualifiedName="Orders" kind="crConnectionInfoKindCRQE"
-//          user="" password="">                     only name is required; kind defaults to CRQE
+//          user="" password="">                     only name is required; alias defaults to the
+//                                                  name, kind to CRQE
 //     <Attribute name="Database DLL" value="crdb_xml.dll"/>    connection attributes, in order
 //     <Attribute name="QE_LogonProperties">                    an attribute without value holds
 //       <Attribute name="File Path" value="C:\data.xml"/>      a nested bag of attributes
@@ -17,6 +18,7 @@
 //   </TableLink>
 //   <FormulaField name="Total">formula text</FormulaField>
 //   <Area kind="crSectionAreaKindDetail" name="Details">       kind: a CrSectionAreaKindEnum name
+//                                                              (default Detail); name optional
 //     <Section name="S-Cover-sheet" kind="...">                kind defaults to the area's kind
 //       <ConditionFormula type="crSectionAreaConditionFormulaTypeEnableSuppress">text</ConditionFormula>
 //       <Field name="F1" source="{Root/SystemInformation.Company}" .../>   field object
@@ -24,10 +26,10 @@
 //         <Paragraph><TextElement>Page </TextElement><FieldElement source="{Orders.Id}"/></Paragraph>
 //       </Text>
 //       <Chart name="C1" title="" subtitle="" footnote="" groupTitle="" dataTitle="" seriesTitle="" .../>
-//       <Subreport name="Lines" ...>                           a subreport: placed here, and its
-//         ... Table, TableLink, FormulaField, Area as in Report ...   own report parts inside, plus
-//         <SubreportLink mainReportField="{Orders.Id}" subreportField="{Lines.Order_Id}"/>
-//       </Subreport>
+//       <Subreport name="Lines" ...>                           a subreport object; name is also the
+//         ... Table, TableLink, FormulaField, Area as in Report ...   subreport's name (unique); its
+//         <SubreportLink mainReportField="{Orders.Id}" subreportField="{Lines.Order_Id}"/>  own parts
+//       </Subreport>                                                                         inside
 //     </Section>
 //   </Area>
 // </Report>
