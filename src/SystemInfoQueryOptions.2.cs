@@ -71,14 +71,10 @@ namespace ZENVIVIK
                                     // unchanged and is not swapped, even when a marker matched.
                                     if (!ContainsSubReport(section))
                                     {
-                                        // This is a deep clone (argument true) of the section as
-                                        // it stands at this point. This object, not the original,
-                                        // is what goes back into the area.
-                                        Section clonedSection = section.Clone(true);
-                                        // The rewritten text is stored on the format of the
-                                        // section that is about to be replaced.
-                                        // UpdateSystemInfoText always receives non-empty text
-                                        // here, because of the check above.
+                                        // The rewritten text is stored on the section's format
+                                        // before it is cloned. UpdateSystemInfoText always
+                                        // receives non-empty text here, because of the check
+                                        // above.
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeBackgroundColor]
@@ -88,6 +84,10 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeBackgroundColor]
                                                     .Text);
+                                        // This is a deep clone (argument true) of the rewritten
+                                        // section. This object, not the original, is what goes
+                                        // back into the area.
+                                        Section clonedSection = section.Clone(true);
 
                                         // The position is taken before any add or remove, so the
                                         // clone can go back into the same slot. Example: in an
@@ -193,7 +193,6 @@ namespace ZENVIVIK
                                     // Sections holding a subreport are skipped here too.
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypePageOrientation]
@@ -203,6 +202,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypePageOrientation]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // The index is looked up again in this block rather than
                                         // reused from an earlier one.
@@ -275,7 +275,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableHideForDrillDown]
@@ -285,6 +284,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableHideForDrillDown]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule: the clone returns to the position read
                                         // here.
@@ -352,7 +352,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableNewPageBefore]
@@ -362,6 +361,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableNewPageBefore]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -429,7 +429,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnablePrintAtBottomOfPage]
@@ -439,6 +438,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnablePrintAtBottomOfPage]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -505,7 +505,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableNewPageAfter]
@@ -515,6 +514,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableNewPageAfter]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -581,7 +581,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableSuppress]
@@ -591,6 +590,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableSuppress]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -657,7 +657,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableSuppressIfBlank]
@@ -667,6 +666,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableSuppressIfBlank]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -733,7 +733,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableKeepTogether]
@@ -743,6 +742,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableKeepTogether]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -809,7 +809,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableResetPageNumberAfter]
@@ -819,6 +818,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableResetPageNumberAfter]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -885,7 +885,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableUnderlaySection]
@@ -895,6 +894,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableUnderlaySection]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -963,7 +963,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeCssClass]
@@ -973,6 +972,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeCssClass]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
@@ -1040,7 +1040,6 @@ namespace ZENVIVIK
                                 {
                                     if (!ContainsSubReport(section))
                                     {
-                                        Section clonedSection = section.Clone(true);
                                         sectionFormat.ConditionFormulas[
                                                 CrSectionAreaFormatConditionFormulaTypeEnum
                                                     .crSectionAreaConditionFormulaTypeEnableClampPageFooter]
@@ -1050,6 +1049,7 @@ namespace ZENVIVIK
                                                         CrSectionAreaFormatConditionFormulaTypeEnum
                                                             .crSectionAreaConditionFormulaTypeEnableClampPageFooter]
                                                     .Text);
+                                        Section clonedSection = section.Clone(true);
 
                                         // Same slot rule as the blocks above.
                                         int insertIndex =
