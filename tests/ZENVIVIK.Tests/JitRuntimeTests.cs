@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using CrystalDecisions.CrystalReports.Engine;
+using CrystalDecisions.ReportAppServer.DataDefModel;
+using Microsoft.Win32;
+using Xunit;
+using ZENVIVIK;
+
+public class JitRuntimeTests
+{
+    private static readonly string TempFolder = Path.Combine(Path.GetTempPath(), "SRSTemp");
+    private static readonly string JavaKey = @"Software\JavaSoft";
+    private static readonly string EngineKey = @"SOFTWARE\SAP BusinessObjects\Crystal Reports for .NET Framework 4.0\Crystal Reports";
+
+    // The warm-up document that the runtime's thread leaves behind, once it satisfies done.
+    private static ReportDocument WarmedUp(Func<ReportDocument, bool> done)
+    {
+        FieldInfo field = typeof(SRS_JitRuntime).GetField("RepDoc", BindingFlags.NonPublic | BindingFlags.Static);
+        for (int i = 0; i < 100; i++)
+        {
+            ReportDocument doc = (ReportDocument)field.GetValue(null);
+            if (doc != null && done(doc))
+            {
+                return doc;
+            }
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("The warm-up thread did not finish.");
+    }
+
+    private static void DeleteTemplates()
+    {
+        foreach (string file in new[] { "tem_srs.rpt", "tem_srs_xml_out.xml", "tem_srs_xsd_out.xsd" })
+        {
+            File.Delete(Path.Combine(TempFolder, file));
+        }
+    }
+
+    [Fact]
+    public void Jit_WritesTheTemplatesAndPointsTheTemplateReportAtTheirXml()
+    {
+        DeleteTemplates();
+
+        SRS_JitRuntime.Jit();
+
+        ReportDocument doc = WarmedUp(d => d.ReportClientDocument.DatabaseController.Database.Tables.Any(t => t.ConnectionInfo.Attributes["Database DLL"] as string == "crdb_xml.dll"));
+        Table table = doc.ReportClientDocument.DatabaseController.Database.Tables.Single();
+        Assert.Equal("tem_srs", table.Name);
+        PropertyBag logon = (PropertyBag)table.ConnectionInfo.Attributes["QE_LogonProperties"];
+        Assert.Equal(Path.Combine(TempFolder, "tem_srs_xml_out.xml"), Path.GetFullPath((string)logon["File Path"]));
+        Assert.Equal(Path.Combine(TempFolder, "tem_srs_xsd_out.xsd"), Path.GetFullPath((string)logon["Schema File Path"]));
+        Assert.Contains("<tem_srs>", File.ReadAllText(Path.Combine(TempFolder, "tem_srs_xml_out.xml")));
+        Assert.Contains("name=\"tem_srs\"", File.ReadAllText(Path.Combine(TempFolder, "tem_srs_xsd_out.xsd")));
+
+        SRS_JitRuntime.Dispose();
+        SRS_JitRuntime.Dispose();
+    }
+
+    [Fact]
+    public void JitRASServer_OpensTheTemplateThroughTheGivenServer()
+    {
+        DeleteTemplates();
+
+        SRS_JitRuntime.JitRASServer("localhost:6400");
+
+        ReportDocument doc = WarmedUp(d => d.ReportClientDocument.ReportAppServer == "localhost:6400" && d.ReportClientDocument.DatabaseController.Database.Tables.Any());
+        Assert.Equal("tem_srs", doc.ReportClientDocument.DatabaseController.Database.Tables.Single().Name);
+        Assert.True(File.Exists(Path.Combine(TempFolder, "tem_srs.rpt")));
+        SRS_JitRuntime.Dispose();
+    }
+
+    [Fact]
+    public void RepairCRConfigXMLFile_NeedsNoAnswerWhenJavaIsMissingOrTheConfigIsRight()
+    {
+        Registry.LocalMachine.DeleteSubKeyTree(JavaKey, false);
+        SRS_JitRuntime.RepairCRConfigXMLFile();
+
+        string root = Path.Combine(Path.GetTempPath(), "SRSJava" + Guid.NewGuid().ToString("N"));
+        string javaBin = Path.Combine(root, "jre", "bin");
+        string engineFolder = Path.Combine(root, "SAP BusinessObjects Enterprise XI 4.0");
+        Directory.CreateDirectory(javaBin);
+        Directory.CreateDirectory(Path.Combine(engineFolder, "common"));
+        Directory.CreateDirectory(Path.Combine(engineFolder, "java"));
+        File.WriteAllText(Path.Combine(javaBin, "java.exe"), "");
+        string config = Path.Combine(engineFolder, "java", "CrConfig.xml");
+        string configText = "<CrystalReportEngine-configuration><Javaserver-configuration><DataDriverCommon><JavaDir32>"
+            + javaBin.Replace('/', '\\') + "</JavaDir32></DataDriverCommon></Javaserver-configuration></CrystalReportEngine-configuration>";
+        File.WriteAllText(config, configText);
+        try
+        {
+            using (RegistryKey java = Registry.LocalMachine.CreateSubKey(JavaKey + @"\Java Runtime Environment\1.8"))
+            {
+                java.SetValue("JavaHome", Path.Combine(root, "jre").Replace('/', '\\'));
+            }
+            using (RegistryKey engine = Registry.LocalMachine.CreateSubKey(EngineKey))
+            {
+                engine.SetValue("CommonFiles", Path.Combine(engineFolder, "common").Replace('/', '\\'));
+            }
+
+            // The configured Java folder holds java.exe, so nobody is asked and nothing is started.
+            SRS_JitRuntime.RepairCRConfigXMLFile();
+
+            Assert.Equal(configText, File.ReadAllText(config));
+        }
+        finally
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(JavaKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SAP BusinessObjects", false);
+            Directory.Delete(root, true);
+        }
+    }
+}
