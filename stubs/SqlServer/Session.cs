@@ -91,8 +91,8 @@ sealed class Session
         var rows = new List<object[]>();
         if (q.Items.Any(i => i.E?.IsCount == true))
         {
-            if (q.Items.FirstOrDefault(i => i.E?.IsCount != true) is { } bad)
-                throw new SqlError(8120, $"Column '{bad.E?.Column ?? "*"}' is invalid in the select list because it is not contained in either an aggregate function or the GROUP BY clause.");
+            if (q.Items.Any(i => i.E?.IsCount != true))
+                throw new SqlError(8120, $"Column '{q.Items.First(i => i.E?.IsCount != true).E?.Column ?? "*"}' is invalid in the select list because it is not contained in either an aggregate function or the GROUP BY clause.");
             cols.AddRange(q.Items.Select(i => new Col(i.Alias ?? "", SqlType.Int)));
             rows.Add(q.Items.Select(_ => (object)(long)pick.Count).ToArray());
         }
