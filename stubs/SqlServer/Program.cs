@@ -6,6 +6,7 @@
 // default sa / StandIn#1; SRS_SQL_TRACE=1 logs every message).
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace SqlServerStandIn;
@@ -31,6 +32,9 @@ static class Program
             return 2;
         }
         Store.Open(data);
+        // Stopping the server (SIGTERM, Ctrl+C) is its normal end: exit 0.
+        using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; Environment.Exit(0); });
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; Environment.Exit(0); });
         var listener = new TcpListener(IPAddress.Loopback, p);
         listener.Start();
         Console.WriteLine($"SQL Server stand-in on 127.0.0.1:{p}, data in {Path.GetFullPath(data)}");
