@@ -1,6 +1,13 @@
 // Stand-in for the report engine SDK: the client-document view of the report model and its
 // controllers. Every edit acts on the one model that the engine view (ReportDocument) reads by
 // name. No report server and no database are reached; printing writes one line to the console.
+//
+// A Database handed out (ISCDReportClientDocument.Database, DatabaseController.Database,
+// DataDefController.Database, SubreportController.GetSubreportDatabase, the same on a
+// SubreportClientDocument) is a deep copy of the model's database as it is at that moment: edits
+// made on the copy (TableLinks.RemoveAll(), setting Tables[i].Alias) do not reach the model, and
+// a copy taken earlier does not show later changes. The model changes only through the
+// controller methods, which find its table by alias and its link by aliases and fields.
 using System;
 using System.Collections.Generic;
 using CrystalDecisions.ReportAppServer.Controllers;
@@ -53,7 +60,8 @@ namespace CrystalDecisions.ReportAppServer.ClientDoc
         public PrintOutputController PrintOutputController { get; private set; }
         public ReportDefinition ReportDefinition { get { return model.ReportDefinition; } }
         public SummaryInfo SummaryInfo { get { return model.SummaryInfo; } }
-        public Database Database { get { return model.Database; } }
+        /// <summary>A copy of the model's database as it is now.</summary>
+        public Database Database { get { return model.Database.Copy(); } }
         public string ReportAppServer { get; set; }
 
         public void Open(ref object documentPath, int options) { model.Load(Convert.ToString(documentPath)); }
@@ -71,21 +79,19 @@ namespace CrystalDecisions.ReportAppServer.Controllers
         private readonly ReportModel model;
         internal DatabaseController(ReportModel model) { this.model = model; }
 
-        public Database Database { get { return model.Database; } }
+        /// <summary>A copy of the model's database as it is now.</summary>
+        public Database Database { get { return model.Database.Copy(); } }
 
         /// <summary>
-        /// Moves the table: name, alias, qualified name and a copy of the connection info come
-        /// from newTable, the fields stay. Links follow an alias change.
+        /// Moves the table with curTable's alias: name, qualified name and a copy of the connection
+        /// info come from newTable; its fields and its own alias stay (newTable.Alias is not read).
         /// </summary>
         public void SetTableLocation(Table curTable, Table newTable)
         {
-            Table table = model.FindTable(curTable);
-            string oldAlias = table.Alias;
+            Table table = model.FindTable(curTable.Alias);
             table.Name = newTable.Name;
-            table.Alias = newTable.Alias;
             table.QualifiedName = newTable.QualifiedName;
             table.ConnectionInfo = newTable.ConnectionInfo == null ? new ConnectionInfo() : newTable.ConnectionInfo.Clone(true);
-            if (oldAlias != table.Alias) model.RenameInLinks(oldAlias, table.Alias);
         }
 
         /// <summary>Drops the table with that alias and every link that names it.</summary>
@@ -99,36 +105,48 @@ namespace CrystalDecisions.ReportAppServer.Controllers
                 string.Equals(l.TargetTableAlias, alias, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Adds a copy of the link; both aliases must name tables of the report.</summary>
+        /// <summary>
+        /// Adds a copy of the link; both aliases must name tables of the report. A link already
+        /// joining the same two tables (either way round) is replaced: one link a table pair.
+        /// </summary>
         public void AddTableLink(TableLink link)
         {
             foreach (string alias in new[] { link.SourceTableAlias, link.TargetTableAlias })
                 if (model.Database.Tables.FindTableByAlias(alias) == null)
                     throw new ArgumentException("The table link names no table of the report: " + alias);
-            model.Database.TableLinks.Add(link.Copy());
+            List<TableLink> links = model.Database.TableLinks.Items;
+            int i = links.FindIndex(l => l.Joins(link.SourceTableAlias, link.TargetTableAlias));
+            if (i < 0) links.Add(link.Copy());
+            else links[i] = link.Copy();
         }
 
+        /// <summary>Removes the link with the same aliases, fields and join type.</summary>
         public void RemoveTableLink(TableLink link)
         {
             List<TableLink> links = model.Database.TableLinks.Items;
-            int i = links.IndexOf(link);
-            if (i < 0) i = links.FindIndex(l => l.SameAs(link));
+            int i = links.FindIndex(l => l.SameAs(link));
             if (i < 0) throw new ArgumentException("The report holds no such table link");
             links.RemoveAt(i);
         }
 
+        /// <summary>Renames the table with table's alias; its links follow.</summary>
         public void ModifyTableAlias(Table table, string newAlias)
         {
-            Table found = model.FindTable(table);
+            Table found = model.FindTable(table.Alias);
             model.RenameInLinks(found.Alias, newAlias);
             found.Alias = newAlias;
         }
 
-        /// <summary>Logs on: every table of this report takes the user name and password.</summary>
+        /// <summary>
+        /// Logs on: every table of this report takes the server (attribute QE_ServerDescription),
+        /// the database (QE_DatabaseName), the user name and the password.
+        /// </summary>
         public void LogonEx(string server, string database, string userName, string password)
         {
             foreach (Table t in model.Database.Tables.Items)
             {
+                t.ConnectionInfo.Attributes["QE_ServerDescription"] = server;
+                t.ConnectionInfo.Attributes["QE_DatabaseName"] = database;
                 t.ConnectionInfo.UserName = userName;
                 t.ConnectionInfo.Password = password;
             }
@@ -155,7 +173,8 @@ namespace CrystalDecisions.ReportAppServer.Controllers
         private readonly ReportModel model;
         internal DataDefController(ReportModel model) { this.model = model; FormulaFieldController = new FormulaFieldController(model); }
 
-        public Database Database { get { return model.Database; } }
+        /// <summary>A copy of the model's database as it is now.</summary>
+        public Database Database { get { return model.Database.Copy(); } }
         public DataDefinition DataDefinition { get { return model.DataDefinition; } }
         public FormulaFieldController FormulaFieldController { get; private set; }
     }
@@ -260,7 +279,8 @@ namespace CrystalDecisions.ReportAppServer.Controllers
         internal SubreportController(ReportModel model) { this.model = model; }
 
         public SubreportClientDocument GetSubreport(string name) { return new SubreportClientDocument(model.Subreport(name)); }
-        public Database GetSubreportDatabase(string name) { return model.Subreport(name).Database; }
+        /// <summary>A copy of the subreport's database as it is now.</summary>
+        public Database GetSubreportDatabase(string name) { return model.Subreport(name).Database.Copy(); }
 
         /// <summary>A copy of the subreport's links as they are now.</summary>
         public SubreportLinks GetSubreportLinks(string name) { return model.Subreport(name).Links.Copy(); }

@@ -170,6 +170,14 @@ namespace CrystalDecisions.ReportAppServer.DataDefModel
             return copy;
         }
 
+        /// <summary>True when both links join the same two aliases, in either direction (case ignored).</summary>
+        internal bool Joins(string alias1, string alias2)
+        {
+            return Is(SourceTableAlias, alias1) && Is(TargetTableAlias, alias2) || Is(SourceTableAlias, alias2) && Is(TargetTableAlias, alias1);
+        }
+
+        internal static bool Is(string alias, string other) { return string.Equals(alias, other, StringComparison.OrdinalIgnoreCase); }
+
         internal bool SameAs(TableLink other)
         {
             return other != null && SourceTableAlias == other.SourceTableAlias && TargetTableAlias == other.TargetTableAlias
@@ -199,6 +207,15 @@ namespace CrystalDecisions.ReportAppServer.DataDefModel
     {
         public Tables Tables { get; } = new Tables();
         public TableLinks TableLinks { get; } = new TableLinks();
+
+        /// <summary>A deep copy: what every getter of a Database hands out (see ClientDocument.cs).</summary>
+        internal Database Copy()
+        {
+            Database copy = new Database();
+            foreach (Table t in Tables.Items) copy.Tables.Add(t.Clone(true));
+            foreach (TableLink l in TableLinks.Items) copy.TableLinks.Add(l.Copy());
+            return copy;
+        }
     }
 
     public class FormulaField

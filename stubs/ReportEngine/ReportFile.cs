@@ -5,7 +5,8 @@
 // <Report title="Sales">                           root; title is SummaryInfo.Title
 //   <Table name="xml/Orders" alias="Orders" qualifiedName="Orders" kind="crConnectionInfoKindCRQE"
 //          user="" password="">                     only name is required; alias defaults to the
-//                                                  name, kind to CRQE
+//                                                  name, kind to CRQE; the controllers find a
+//                                                  table by its alias, which moving keeps
 //     <Attribute name="Database DLL" value="crdb_xml.dll"/>    connection attributes, in order
 //     <Attribute name="QE_LogonProperties">                    an attribute without value holds
 //       <Attribute name="File Path" value="C:\data.xml"/>      a nested bag of attributes

@@ -75,20 +75,20 @@ namespace ReportEngineStandIn
             throw new ArgumentException("The report holds no report object named " + o.Name);
         }
 
-        internal Table FindTable(Table t)
+        /// <summary>The model's table with that alias (case ignored): callers hold copies only.</summary>
+        internal Table FindTable(string alias)
         {
-            if (Database.Tables.Items.Contains(t)) return t;
-            Table byAlias = Database.Tables.FindTableByAlias(t.Alias);
-            if (byAlias == null) throw new ArgumentException("The report holds no table with alias " + t.Alias);
-            return byAlias;
+            Table table = Database.Tables.FindTableByAlias(alias);
+            if (table == null) throw new ArgumentException("The report holds no table with alias " + alias);
+            return table;
         }
 
         internal void RenameInLinks(string oldAlias, string newAlias)
         {
             foreach (TableLink l in Database.TableLinks.Items)
             {
-                if (string.Equals(l.SourceTableAlias, oldAlias, StringComparison.OrdinalIgnoreCase)) l.SourceTableAlias = newAlias;
-                if (string.Equals(l.TargetTableAlias, oldAlias, StringComparison.OrdinalIgnoreCase)) l.TargetTableAlias = newAlias;
+                if (TableLink.Is(l.SourceTableAlias, oldAlias)) l.SourceTableAlias = newAlias;
+                if (TableLink.Is(l.TargetTableAlias, oldAlias)) l.TargetTableAlias = newAlias;
             }
         }
     }
