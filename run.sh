@@ -17,7 +17,7 @@ export SRS_SQL_PORT=${SRS_SQL_PORT:-14339}
 data=$(mktemp -d)
 dotnet stubs/SqlServer/bin/Release/net10.0/SqlServer.dll --port "$SRS_SQL_PORT" --data "$data" &
 server=$!
-trap 'kill $server 2>/dev/null; wait $server 2>/dev/null; rm -rf "$data"' EXIT
+trap 'kill $server 2>/dev/null || true; wait $server 2>/dev/null || true; rm -rf "$data"' EXIT
 for _ in $(seq 1 100); do
     (echo > "/dev/tcp/127.0.0.1/$SRS_SQL_PORT") 2>/dev/null && break
     sleep 0.2
