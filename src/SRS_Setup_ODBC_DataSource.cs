@@ -764,6 +764,7 @@ namespace ZENVIVIK
                         // The report is refreshed before the links are rebuilt, so that the
                         // renamed aliases and relocated tables are the ones the links see.
                         RCD.RefreshReportDocument();
+                        crDatabase = SRCD.DatabaseController.Database;
 
                         XmlNode xnSRTableLinksNodeList = null;
 
@@ -1049,6 +1050,7 @@ namespace ZENVIVIK
                         }
 
                         RCD.RefreshReportDocument();
+                        crDatabase = SRCD.DatabaseController.Database;
 
                         if (WriteTraceTimes)
                         {

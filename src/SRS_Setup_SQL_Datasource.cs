@@ -170,7 +170,7 @@ namespace ZENVIVIK
                             // The snapshot is taken again after a removal, so it holds no join to
                             // the removed table. Otherwise SetupTableLinks would try to rebuild a
                             // join to a missing table.
-                            SrcTblLinks = crDatabase.TableLinks.Clone(true);
+                            SrcTblLinks = rptDatabaseController.Database.TableLinks.Clone(true);
                             // The removed table gets no SQL location. If RemoveTable throws, the
                             // exception is dropped and the table is moved like any other table.
                             continue;
