@@ -41,7 +41,7 @@ namespace CrystalDecisions.ReportAppServer.DataDefModel
     }
 
     /// <summary>Named values in the order they were added; a value may itself be a bag.</summary>
-    public class PropertyBag : IEnumerable<KeyValuePair<string, object>>
+    public class PropertyBag
     {
         private readonly List<KeyValuePair<string, object>> entries = new List<KeyValuePair<string, object>>();
 
@@ -87,9 +87,6 @@ namespace CrystalDecisions.ReportAppServer.DataDefModel
             }
             return copy;
         }
-
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() { return new List<KeyValuePair<string, object>>(entries).GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class PropertyBagClass : PropertyBag { }

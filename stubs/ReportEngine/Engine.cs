@@ -133,7 +133,6 @@ namespace CrystalDecisions.CrystalReports.Engine
             }
         }
 
-        public string Name { get { return name; } }
         /// <summary>The format of the object that holds this name now.</summary>
         public ObjectFormat ObjectFormat { get { return new ObjectFormat(Current.Format); } }
         public Font Font { get { return Current.Font; } }

@@ -24,12 +24,8 @@ namespace CrystalDecisions.ReportAppServer.ReportDefModel
         crAlignmentJustified, crAlignmentDecimal
     }
 
-    public enum CrSectionAreaKindEnum
-    {
-        crSectionAreaKindReportHeader, crSectionAreaKindPageHeader, crSectionAreaKindGroupHeader,
-        crSectionAreaKindDetail, crSectionAreaKindGroupFooter, crSectionAreaKindPageFooter,
-        crSectionAreaKindReportFooter
-    }
+    /// <summary>src/ names no kind: it only copies an area's kind to a section it adds.</summary>
+    public enum CrSectionAreaKindEnum { }
 
     public enum CrParagraphElementKindEnum { crParagraphElementKindText, crParagraphElementKindField }
 
@@ -95,11 +91,12 @@ namespace CrystalDecisions.ReportAppServer.ReportDefModel
     {
         public CrAlignmentEnum HorizontalAlignment { get; set; }
         public ConditionFormulas<CrObjectFormatConditionFormulaTypeEnum> ConditionFormulas { get; private set; } = new ConditionFormulas<CrObjectFormatConditionFormulaTypeEnum>();
-        public bool EnableSuppress { get; set; }
-        public bool EnableKeepTogether { get; set; }
-        public bool EnableCloseAtPageBreak { get; set; }
-        public bool EnableCanGrow { get; set; }
-        public string CssClass { get; set; }
+        // Read and written through the engine view's ObjectFormat only.
+        internal bool EnableSuppress { get; set; }
+        internal bool EnableKeepTogether { get; set; }
+        internal bool EnableCloseAtPageBreak { get; set; }
+        internal bool EnableCanGrow { get; set; }
+        internal string CssClass { get; set; }
 
         internal ObjectFormat Copy()
         {
@@ -246,11 +243,10 @@ namespace CrystalDecisions.ReportAppServer.ReportDefModel
         }
     }
 
-    /// <summary>Places a subreport, named by SubreportName, in a section.</summary>
+    /// <summary>Places a subreport in a section.</summary>
     public class SubreportObject : ReportObject
     {
         public override CrReportObjectKindEnum Kind { get { return CrReportObjectKindEnum.crReportObjectKindSubreport; } }
-        public string SubreportName { get; set; }
     }
 
     public class ReportObjects : ItemCollection<ReportObject> { }
@@ -285,7 +281,6 @@ namespace CrystalDecisions.ReportAppServer.ReportDefModel
 
     public class Area
     {
-        public string Name { get; set; }
         public CrSectionAreaKindEnum Kind { get; set; }
         public Sections Sections { get; } = new Sections();
     }

@@ -18,9 +18,8 @@
 //     <TargetField>Orders_Id</TargetField>                     table aliases of this report
 //   </TableLink>
 //   <FormulaField name="Total">formula text</FormulaField>
-//   <Area kind="crSectionAreaKindDetail" name="Details">       kind: a CrSectionAreaKindEnum name
-//                                                              (default Detail); name optional
-//     <Section name="S-Cover-sheet" kind="...">                kind defaults to the area's kind
+//   <Area kind="crSectionAreaKindDetail" name="Details">       kind and name optional, not kept
+//     <Section name="S-Cover-sheet" kind="...">                kind optional, not kept
 //       <ConditionFormula type="crSectionAreaConditionFormulaTypeEnableSuppress">text</ConditionFormula>
 //       <Field name="F1" source="{Root/SystemInformation.Company}" .../>   field object
 //       <Text name="T1" ...>                                               text object
@@ -161,7 +160,7 @@ namespace ReportEngineStandIn
         private static void ReadArea(XmlElement e, ReportModel model)
         {
             Check(e, "name kind");
-            Area area = new Area { Name = Attr(e, "name"), Kind = Enum<CrSectionAreaKindEnum>(e, "kind", CrSectionAreaKindEnum.crSectionAreaKindDetail) };
+            Area area = new Area();
             model.ReportDefinition.Areas.Add(area);
             foreach (XmlElement c in Children(e))
             {
@@ -173,7 +172,7 @@ namespace ReportEngineStandIn
         private static void ReadSection(XmlElement e, Area area, ReportModel model)
         {
             Check(e, "name kind");
-            Section section = new Section { Name = Required(e, "name"), Kind = Enum<CrSectionAreaKindEnum>(e, "kind", area.Kind) };
+            Section section = new Section { Name = Required(e, "name") };
             area.Sections.Add(section);
             foreach (XmlElement c in Children(e))
             {
@@ -220,7 +219,7 @@ namespace ReportEngineStandIn
                     if (model.Subreports.Exists(s => s.Name == sub.Name)) throw Bad(e, "a second subreport named " + sub.Name);
                     ReadParts(e, sub, true);
                     model.Subreports.Add(sub);
-                    o = new SubreportObject { SubreportName = sub.Name };
+                    o = new SubreportObject();
                     break;
                 default:
                     throw Bad(e, "an element that a Section does not have");
