@@ -1,6 +1,7 @@
 // Stand-in for the report engine SDK: the data side of the in-memory report model (tables, their
 // connection info and fields, table links, formula fields) and the list-backed collection base
 // that every collection of the stand-in uses. Only what src/ calls, written from those calls.
+// src/ asks for a shallow copy only of a Table: every other Clone copies deeply.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -101,7 +102,7 @@ namespace CrystalDecisions.ReportAppServer.DataDefModel
         public ConnectionInfo Clone(bool deep)
         {
             ConnectionInfo copy = (ConnectionInfo)MemberwiseClone();
-            if (deep && Attributes != null) copy.Attributes = Attributes.Copy();
+            if (Attributes != null) copy.Attributes = Attributes.Copy();
             return copy;
         }
     }
@@ -190,7 +191,7 @@ namespace CrystalDecisions.ReportAppServer.DataDefModel
         public TableLinks Clone(bool deep)
         {
             TableLinks copy = new TableLinks();
-            foreach (TableLink l in Items) copy.Add(deep ? l.Copy() : l);
+            foreach (TableLink l in Items) copy.Add(l.Copy());
             return copy;
         }
     }

@@ -1,6 +1,6 @@
 // Stand-in for the report engine SDK: the layout side of the in-memory report model (areas,
 // sections, report objects, their formats and condition formulas, paragraphs, subreport links).
-// Only what src/ calls, written from those calls.
+// Only what src/ calls, written from those calls. src/ asks for deep copies only.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -202,7 +202,7 @@ namespace CrystalDecisions.ReportAppServer.ReportDefModel
         {
             TextObject copy = (TextObject)base.Clone(deep);
             copy.Paragraphs = new Paragraphs();
-            foreach (Paragraph p in Paragraphs) copy.Paragraphs.Add(deep ? p.Copy() : p);
+            foreach (Paragraph p in Paragraphs) copy.Paragraphs.Add(p.Copy());
             return copy;
         }
     }
@@ -267,7 +267,7 @@ namespace CrystalDecisions.ReportAppServer.ReportDefModel
         {
             Section copy = new Section { Name = Name, Kind = Kind };
             copy.Format.ConditionFormulas = Format.ConditionFormulas.Copy();
-            foreach (ReportObject o in ReportObjects) copy.ReportObjects.Add(deep ? o.Clone(true) : o);
+            foreach (ReportObject o in ReportObjects) copy.ReportObjects.Add(o.Clone(true));
             return copy;
         }
     }
