@@ -3,7 +3,7 @@
 // System.Data.SqlClient sends: pre-login (encryption not supported), LOGIN7 with a SQL login,
 // SQL batches, RPC sp_executesql, bulk load, attention.
 // Usage: dotnet SqlServer.dll --port N --data FOLDER   (login: SRS_SQL_USER / SRS_SQL_PASSWORD,
-// default sa / StandIn#1; SRS_SQL_TRACE=1 logs every message).
+// default sa / StandIn#1).
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -15,7 +15,6 @@ static class Program
 {
     public static readonly string User = Environment.GetEnvironmentVariable("SRS_SQL_USER") ?? "sa";
     public static readonly string Password = Environment.GetEnvironmentVariable("SRS_SQL_PASSWORD") ?? "StandIn#1";
-    public static readonly bool Trace = Environment.GetEnvironmentVariable("SRS_SQL_TRACE") == "1";
 
     static int Main(string[] args)
     {
@@ -73,7 +72,6 @@ sealed class Connection
         for (bool first = true; ; first = false)
         {
             if (!Fill(h)) return false;
-            if (Program.Trace) Console.WriteLine($"<< packet {Convert.ToHexString(h)}");
             if (first) { type = h[0]; status = h[1]; }
             var body = new byte[(h[2] << 8 | h[3]) - 8];
             if (!Fill(body)) return false;
@@ -81,7 +79,6 @@ sealed class Connection
             if ((h[1] & 1) != 0) break;
         }
         msg = ms.ToArray();
-        if (Program.Trace) Console.WriteLine($"<< {type:X2} {msg.Length}: {Convert.ToHexString(msg)}");
         return true;
     }
 
@@ -95,7 +92,6 @@ sealed class Connection
     void Send(TdsWriter w)
     {
         var d = w.S.ToArray();
-        if (Program.Trace) Console.WriteLine($">> {d.Length}: {Convert.ToHexString(d.AsSpan(0, Math.Min(d.Length, 400)))}");
         int max = packetSize - 8, id = 1;
         for (int o = 0; ; o += max)
         {
