@@ -33,7 +33,7 @@ sealed class Session
         return db;
     }
 
-    /// <summary>Rows of a stored table or of a catalog view (sys.sysdatabases, sys.databases, INFORMATION_SCHEMA).</summary>
+    /// <summary>Rows of a stored table or of a catalog view (sys.sysdatabases, sys.databases, INFORMATION_SCHEMA.TABLES/COLUMNS).</summary>
     public Rowset Load(string[] name, out Database db)
     {
         db = Db;
@@ -41,33 +41,27 @@ sealed class Session
         string schema = name.Length >= 2 ? name[^2].ToUpperInvariant() : "", view = name[^1].ToUpperInvariant();
         Col C(string n, SqlType t) => new(n, t);
         var nv = SqlType.NVarChar(128);
+        // The catalog views hold only the columns the project reads.
         if (schema == "SYS" && view is "SYSDATABASES" or "DATABASES")
         {
-            var rs = view == "DATABASES"
-                ? new Rowset(C("name", nv), C("database_id", SqlType.Int), C("collation_name", nv), C("user_access_desc", SqlType.NVarChar(60)))
-                : new Rowset(C("name", nv), C("dbid", new SqlType("smallint")), C("crdate", SqlType.DateTime_), C("cmptlevel", new SqlType("tinyint")));
-            foreach (var d in Store.Databases())
-                rs.Rows.Add(view == "DATABASES" ? new[] { d[0], d[1], d[3], d[4] } : new[] { d[0], d[1], SqlType.DateTime_.Coerce(d[2]), 110L });
+            var rs = new Rowset(C("name", nv));
+            foreach (var d in Store.Databases()) rs.Rows.Add(new object[] { d });
             return rs;
         }
-        if (schema == "INFORMATION_SCHEMA" && view is "TABLES" or "COLUMNS")
+        if (schema == "INFORMATION_SCHEMA" && view == "TABLES")
         {
-            var rs = new Rowset(C("TABLE_CATALOG", nv), C("TABLE_SCHEMA", nv), C("TABLE_NAME", nv));
-            if (view == "TABLES") rs.Cols.Add(C("TABLE_TYPE", new SqlType("varchar", 10)));
-            else rs.Cols.AddRange(new[] { C("COLUMN_NAME", nv), C("ORDINAL_POSITION", SqlType.Int), C("IS_NULLABLE", new SqlType("varchar", 3)),
-                C("DATA_TYPE", nv), C("CHARACTER_MAXIMUM_LENGTH", SqlType.Int), C("NUMERIC_PRECISION", new SqlType("tinyint")),
-                C("NUMERIC_SCALE", SqlType.Int), C("COLLATION_NAME", nv) });
+            var rs = new Rowset(C("TABLE_NAME", nv));
+            foreach (var t in Db.Tables()) rs.Rows.Add(new object[] { t });
+            return rs;
+        }
+        if (schema == "INFORMATION_SCHEMA" && view == "COLUMNS")
+        {
+            var rs = new Rowset(C("TABLE_NAME", nv), C("COLUMN_NAME", nv), C("ORDINAL_POSITION", SqlType.Int), C("DATA_TYPE", nv), C("CHARACTER_MAXIMUM_LENGTH", SqlType.Int));
             foreach (var t in Db.Tables())
             {
-                if (view == "TABLES") { rs.Rows.Add(new object[] { Db.Name, "dbo", t, "BASE TABLE" }); continue; }
                 var cols = Db.Columns(t);
                 for (int i = 0; i < cols.Count; i++)
-                {
-                    var ty = cols[i].Type;
-                    rs.Rows.Add(new object[] { Db.Name, "dbo", t, cols[i].Name, (long)i + 1, cols[i].Nullable ? "YES" : "NO", ty.Name,
-                        ty.CharMaxLength, ty.NumericPrecision, ty.Name == "decimal" ? ty.Scale : ty.NumericPrecision is null || ty.Name is "real" or "float" ? null : 0,
-                        ty.IsChar ? Db.Collation : null });
-                }
+                    rs.Rows.Add(new object[] { t, cols[i].Name, (long)i + 1, cols[i].Type.Name, cols[i].Type.CharMaxLength });
             }
             return rs;
         }
@@ -93,7 +87,7 @@ sealed class Session
         {
             if (q.Items.Any(i => i.E?.IsCount != true))
                 throw new SqlError(8120, $"Column '{q.Items.First(i => i.E?.IsCount != true).E?.Column ?? "*"}' is invalid in the select list because it is not contained in either an aggregate function or the GROUP BY clause.");
-            cols.AddRange(q.Items.Select(i => new Col(i.Alias ?? "", SqlType.Int)));
+            cols.AddRange(q.Items.Select(i => new Col("", SqlType.Int)));
             rows.Add(q.Items.Select(_ => (object)(long)pick.Count).ToArray());
         }
         else
@@ -107,14 +101,11 @@ sealed class Session
                 {
                     var src = rs.Cols.FirstOrDefault(x => x.Name.Equals(it.E.Column, StringComparison.OrdinalIgnoreCase))
                         ?? throw new SqlError(207, $"Invalid column name '{it.E.Column}'.");
-                    cols.Add(new Col(it.Alias ?? src.Name, src.Type) { Nullable = src.Nullable, Identity = src.Identity });
+                    cols.Add(new Col(src.Name, src.Type) { Nullable = src.Nullable, Identity = src.Identity });
                     continue;
                 }
-                int k = cols.Count;
-                var vals = rows.Select(r => r[k]).Where(v => v != null).ToList();
-                var type = it.E.Type ?? (vals.Count == 0 ? SqlType.Int : vals.Any(v => v is string s && s.Length > 4000) ? SqlType.NVarChar(-1)
-                    : vals.Any(v => v is long l && l is < int.MinValue or > int.MaxValue) ? SqlType.BigInt : SqlType.Of(vals[0]));
-                cols.Add(new Col(it.Alias ?? "", type));
+                // Untyped expressions (variables, concatenations) are strings in all the project sends.
+                cols.Add(new Col("", it.E.Type ?? SqlType.NVarChar(-1)));
             }
         }
         var w = new TdsWriter();
@@ -159,7 +150,7 @@ sealed class Session
     {
         var d = db == null ? null : Store.Find(db);
         if (d == null) return null;
-        return prop?.ToUpperInvariant() switch { "COLLATION" => d.Collation, "USERACCESS" => d.Mode, "STATUS" => "ONLINE", "UPDATEABILITY" => "READ_WRITE", _ => null };
+        return "COLLATION".Equals(prop, StringComparison.OrdinalIgnoreCase) ? d.Collation : null;
     }
 
     public static bool True(object v) => v is true;
@@ -168,16 +159,12 @@ sealed class Session
 
     static readonly SqlType Dec = new("decimal", 0, 38, 10);
 
-    /// <summary>T-SQL comparison: null when either side is NULL; strings as the current database's collation.</summary>
+    /// <summary>T-SQL comparison of strings (as the current database's collation) or numbers: null when either side is NULL.</summary>
     public static int? Compare(Session s, object a, object b)
     {
         if (a == null || b == null) return null;
         if (a is string x && b is string y)
             return Math.Sign(string.Compare(x.TrimEnd(' '), y.TrimEnd(' '), s.Db.CaseInsensitive ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
-        if (a is DateTime || b is DateTime) return ((DateTime)SqlType.DateTime_.Coerce(a)).CompareTo((DateTime)SqlType.DateTime_.Coerce(b));
-        if (a is Guid || b is Guid) return ((Guid)SqlType.Guid_.Coerce(a)).CompareTo((Guid)SqlType.Guid_.Coerce(b));
-        if (a is byte[] || b is byte[]) return Math.Sign(System.Convert.ToHexString(a as byte[] ?? Array.Empty<byte>()).CompareTo(System.Convert.ToHexString(b as byte[] ?? Array.Empty<byte>())));
-        if (a is double || b is double) return ((double)SqlType.Float.Coerce(a)).CompareTo((double)SqlType.Float.Coerce(b));
         return ((decimal)Dec.Coerce(a)).CompareTo((decimal)Dec.Coerce(b));
     }
 
@@ -187,55 +174,28 @@ sealed class Session
         for (int i = 0; i < pat.Length; i++)
         {
             char ch = pat[i];
-            int close = ch == '[' ? pat.IndexOf(']', i + 1) : -1;
             if (ch == '%') sb.Append(".*");
             else if (ch == '_') sb.Append('.');
-            else if (close > i + 1)
-            {
-                string set = pat[(i + 1)..close];
-                sb.Append('[').Append(set[0] == '^' ? "^" + Regex.Escape(set[1..]) : Regex.Escape(set)).Append(']');
-                i = close;
-            }
             else sb.Append(Regex.Escape(ch.ToString()));
         }
         var opts = RegexOptions.Singleline | (s.Db.CaseInsensitive ? RegexOptions.IgnoreCase | RegexOptions.CultureInvariant : 0);
         return Regex.IsMatch(v, sb.Append('$').ToString(), opts);
     }
 
-    public static object Arith(string op, object a, object b)
+    /// <summary>The + of two strings; NULL when either is NULL.</summary>
+    public static object Concat(object a, object b)
     {
         if (a == null || b == null) return null;
-        if (op == "+" && a is string x && b is string y) return x + y;
-        try
-        {
-            if (a is double || b is double)
-            {
-                double p = (double)SqlType.Float.Coerce(a), q = (double)SqlType.Float.Coerce(b);
-                if (op is "/" or "%" && q == 0) throw new DivideByZeroException();
-                return op switch { "+" => p + q, "-" => p - q, "*" => p * q, "/" => p / q, _ => p % q };
-            }
-            if (a is decimal || b is decimal || a is string s1 && s1.Contains('.') || b is string s2 && s2.Contains('.'))
-            {
-                decimal p = (decimal)Dec.Coerce(a), q = (decimal)Dec.Coerce(b);
-                return op switch { "+" => p + q, "-" => p - q, "*" => p * q, "/" => p / q, _ => p % q };
-            }
-            long m = (long)SqlType.BigInt.Coerce(a), n = (long)SqlType.BigInt.Coerce(b);
-            return checked(op switch { "+" => m + n, "-" => m - n, "*" => m * n, "/" => m / n, _ => m % n });
-        }
-        catch (DivideByZeroException) { throw new SqlError(8134, "Divide by zero error encountered."); }
-        catch (OverflowException) { throw new SqlError(8115, "Arithmetic overflow error converting expression to data type bigint."); }
+        if (a is string x && b is string y) return x + y;
+        throw new SqlError(402, "The stand-in adds strings only.");
     }
 
-    /// <summary>CONVERT's date styles (112 = yyyyMMdd and a few others) for datetime to character.</summary>
+    /// <summary>CONVERT's date style 112 (yyyyMMdd) for datetime to character.</summary>
     public static object Convert(object v, SqlType to, object style)
     {
         if (v is not DateTime t || !to.IsChar || style == null) return v;
-        string fmt = (long)SqlType.Int.Coerce(style) switch
-        {
-            112 => "yyyyMMdd", 23 => "yyyy-MM-dd", 120 => "yyyy-MM-dd HH:mm:ss", 121 => "yyyy-MM-dd HH:mm:ss.fff",
-            126 => "yyyy-MM-ddTHH:mm:ss.fff", 101 => "MM/dd/yyyy", 103 => "dd/MM/yyyy", 0 or 100 => "MMM d yyyy h:mmtt",
-            var n => throw new SqlError(281, $"{n} is not a valid style number when converting from datetime to a character string.")
-        };
-        return t.ToString(fmt, CultureInfo.InvariantCulture);
+        long n = (long)SqlType.Int.Coerce(style);
+        if (n != 112) throw new SqlError(281, $"{n} is not a valid style number when converting from datetime to a character string.");
+        return t.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
     }
 }

@@ -19,23 +19,16 @@ static class Lexer
         int i = 0;
         while (true)
         {
-            while (i < s.Length)
-            {
-                if (char.IsWhiteSpace(s[i])) i++;
-                else if (s[i] == '-' && At(s, i + 1) == '-') { while (i < s.Length && s[i] != '\n') i++; }
-                else if (s[i] == '/' && At(s, i + 1) == '*') { int e = s.IndexOf("*/", i + 2); i = e < 0 ? s.Length : e + 2; }
-                else break;
-            }
+            while (i < s.Length && char.IsWhiteSpace(s[i])) i++;
             if (i >= s.Length) { list.Add(new Tok(K.End, "")); return list; }
             char c = s[i];
             int st = i;
             if ((c == 'N' || c == 'n') && At(s, i + 1) == '\'') list.Add(new Tok(K.NStr, Quoted(s, ref i, i + 1, '\'')));
             else if (c == '\'') list.Add(new Tok(K.Str, Quoted(s, ref i, i, '\'')));
             else if (c == '[') list.Add(new Tok(K.QIdent, Quoted(s, ref i, i, ']')));
-            else if (c == '"') list.Add(new Tok(K.QIdent, Quoted(s, ref i, i, '"')));
-            else if (char.IsDigit(c) || c == '.' && char.IsDigit(At(s, i + 1)))
+            else if (char.IsDigit(c))
             {
-                while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.' || char.ToLower(s[i]) == 'e' || (s[i] is '+' or '-' && char.ToLower(s[i - 1]) == 'e'))) i++;
+                while (i < s.Length && char.IsDigit(s[i])) i++;
                 list.Add(new Tok(K.Num, s[st..i]));
             }
             else if (char.IsLetter(c) || c is '_' or '@' or '#')
@@ -43,13 +36,7 @@ static class Lexer
                 while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '@' or '#' or '$')) i++;
                 list.Add(new Tok(c == '@' ? K.Var : K.Ident, s[st..i]));
             }
-            else
-            {
-                var two = i + 1 < s.Length ? s.Substring(i, 2) : "";
-                int n = two is "<=" or ">=" or "<>" or "!=" ? 2 : 1;
-                list.Add(new Tok(K.Op, s.Substring(i, n)));
-                i += n;
-            }
+            else list.Add(new Tok(K.Op, s[i++].ToString()));
         }
     }
 
@@ -90,8 +77,8 @@ sealed class Ctx
 
 sealed class SelectQ
 {
-    public List<(Expr E, string Alias, string Var, bool Star)> Items = new();
-    public string[] From; public Expr Where; public List<(Expr E, bool Desc)> Order = new(); public int? Top;
+    public List<(Expr E, string Var, bool Star)> Items = new();
+    public string[] From; public Expr Where; public List<Expr> Order = new();
 
     /// <summary>Indexes of the source rows that pass WHERE, in ORDER BY order.</summary>
     public List<int> Pick(Ctx c, Rowset rs)
@@ -100,19 +87,19 @@ sealed class SelectQ
         for (int i = 0; i < rs.Rows.Count; i++) if (Where == null || Session.True(c.At(rs, rs.Rows[i], Where)())) keep.Add(i);
         if (Order.Count > 0)
         {
-            var keys = keep.ToDictionary(i => i, i => Order.Select(o => c.At(rs, rs.Rows[i], o.E)()).ToArray());
+            var keys = keep.ToDictionary(i => i, i => Order.Select(o => c.At(rs, rs.Rows[i], o)()).ToArray());
             keep.Sort((a, b) =>
             {
                 for (int k = 0; k < Order.Count; k++)
                 {
                     object x = keys[a][k], y = keys[b][k];
                     int r = x == null ? (y == null ? 0 : -1) : y == null ? 1 : Session.Compare(c.S, x, y) ?? 0;
-                    if (r != 0) return Order[k].Desc ? -r : r;
+                    if (r != 0) return r;
                 }
                 return a.CompareTo(b);
             });
         }
-        return Top.HasValue ? keep.Take(Top.Value).ToList() : keep;
+        return keep;
     }
 }
 
@@ -129,7 +116,7 @@ sealed class Parser
     static readonly HashSet<string> Reserved = new(StringComparer.OrdinalIgnoreCase)
     {
         "FROM", "WHERE", "ELSE", "END", "BEGIN", "PRINT", "SELECT", "IF", "EXEC", "EXECUTE", "ORDER", "INSERT", "DELETE", "CREATE",
-        "DROP", "ALTER", "DECLARE", "SET", "UNION", "GROUP", "AND", "OR", "NOT", "AS", "VALUES", "INTO", "WITH", "COLLATE", "NULL", "IS", "LIKE", "IN"
+        "DROP", "ALTER", "DECLARE", "SET", "AND", "NOT", "NULL", "IS", "LIKE"
     };
 
     public Parser(string sql) { t = Lexer.Lex(sql); }
@@ -168,7 +155,7 @@ sealed class Parser
         if (!AcceptOp("(")) return new SqlType(n);
         int a = Accept("max") ? -1 : Int(), b = AcceptOp(",") ? Int() : 0;
         ExpectOp(")");
-        return n.Equals("decimal", StringComparison.OrdinalIgnoreCase) || n.Equals("numeric", StringComparison.OrdinalIgnoreCase) ? new SqlType(n, 0, a, b) : new SqlType(n, a);
+        return n.Equals("decimal", StringComparison.OrdinalIgnoreCase) ? new SqlType(n, 0, a, b) : new SqlType(n, a);
     }
 
     int Int() => Peek().Kind == K.Num ? int.Parse(Next().Text, CultureInfo.InvariantCulture) : throw Syntax();
@@ -203,14 +190,13 @@ sealed class Parser
                 while (!Accept("END")) { if (Peek().Kind == K.End) throw Syntax(); if (!AcceptOp(";")) block.Add(Statement()); }
                 return c => block.ForEach(s => s(c));
             case "DECLARE":
-                var decls = new List<(string, SqlType, Expr)>();
-                do { string v = Peek().Kind == K.Var ? Next().Text : throw Syntax(); Accept("AS"); decls.Add((v, Type(), AcceptOp("=") ? Expression() : null)); } while (AcceptOp(","));
-                return c => { foreach (var (v, ty, e) in decls) c.Vars[v] = (ty, ty.Coerce(e?.Eval(c), true)); };
+                var decls = new List<(string, SqlType)>();
+                do { string v = Peek().Kind == K.Var ? Next().Text : throw Syntax(); decls.Add((v, Type())); } while (AcceptOp(","));
+                return c => { foreach (var (v, ty) in decls) c.Vars[v] = (ty, null); };
             case "SET":
-                if (Peek().Kind == K.Var) { string v = Next().Text; ExpectOp("="); var e = Expression(); return c => c.S.Assign(c, v, e.Eval(c)); }
-                if (Accept("FMTONLY")) { bool on = Accept("ON") || (Accept("OFF") ? false : throw Syntax()); return c => c.S.FmtOnly = on; }
-                if (Accept("NOCOUNT")) { if (!Accept("ON")) Expect("OFF"); return c => { }; }
-                throw Syntax();
+                Expect("FMTONLY");
+                bool on = Accept("ON") || (Accept("OFF") ? false : throw Syntax());
+                return c => c.S.FmtOnly = on;
             case "SELECT": var q = Select(); return c => c.S.RunSelect(c, q);
             case "PRINT": var pe = Expression(); return c => c.S.Out.Message(false, 0, Session.Str(pe.Eval(c)) ?? "", 0, Session.ServerName);
             case "EXEC": case "EXECUTE":
@@ -235,43 +221,41 @@ sealed class Parser
                 if (Accept("DATABASE"))
                 {
                     string db = Name();
-                    if (Accept("COLLATE")) { string coll = Collation(); return c => Store.SetDatabase(db, "collation", coll); }
+                    if (Accept("COLLATE")) { string coll = Collation(); return c => Store.SetCollation(db, coll); }
+                    // SET SINGLE_USER / MULTI_USER WITH ROLLBACK IMMEDIATE: no job sees the access mode.
                     Expect("SET");
-                    string mode = Name().ToUpperInvariant();
-                    if (mode is not ("SINGLE_USER" or "MULTI_USER" or "RESTRICTED_USER")) throw new SqlError(102, $"Incorrect syntax near '{mode}'.");
-                    if (Accept("WITH")) { if (Accept("ROLLBACK")) Expect("IMMEDIATE"); else Expect("NO_WAIT"); }
-                    return c => Store.SetDatabase(db, "mode", mode);
+                    if (!Accept("SINGLE_USER")) Expect("MULTI_USER");
+                    Expect("WITH"); Expect("ROLLBACK"); Expect("IMMEDIATE");
+                    return c => Store.Require(db);
                 }
                 Expect("TABLE");
                 var at = Multi(); Expect("ADD"); var col = ColumnDef();
                 return c => c.S.Target(at, out var db).AddColumn(at[^1], col);
             case "DROP":
                 Expect("TABLE");
-                var drops = new List<string[]>();
-                do drops.Add(Multi()); while (AcceptOp(","));
-                return c => drops.ForEach(d => c.S.Target(d, out _).DropTable(d[^1]));
+                var drop = Multi();
+                return c => c.S.Target(drop, out _).DropTable(drop[^1]);
             case "INSERT":
                 if (Accept("BULK"))
                 {
                     var bt = Multi(); ExpectOp("(");
                     do { Name(); Type(); if (Accept("COLLATE")) Name(); } while (AcceptOp(","));
                     ExpectOp(")");
-                    if (Accept("WITH")) { ExpectOp("("); while (!AcceptOp(")")) Next(); }
                     return c => { c.S.Target(bt, out var db).RequireTable(bt[^1]); c.S.PendingBulk = bt; };
                 }
-                Accept("INTO");
-                var it = Multi(); List<string> names = null;
-                if (AcceptOp("(")) { names = new(); do names.Add(Name()); while (AcceptOp(",")); ExpectOp(")"); }
+                Expect("INTO");
+                var it = Multi(); var names = new List<string>();
+                ExpectOp("("); do names.Add(Name()); while (AcceptOp(",")); ExpectOp(")");
                 Expect("VALUES");
-                var rows = new List<List<Expr>>();
-                do { ExpectOp("("); var r = new List<Expr>(); do r.Add(Expression()); while (AcceptOp(",")); ExpectOp(")"); rows.Add(r); } while (AcceptOp(","));
+                var row = new List<Expr>();
+                ExpectOp("("); do row.Add(Expression()); while (AcceptOp(",")); ExpectOp(")");
                 return c =>
                 {
-                    int n = c.S.Target(it, out var db).Insert(it[^1], names, rows.Select(r => r.Select(e => e.Eval(c)).ToArray()).ToList());
+                    int n = c.S.Target(it, out var db).Insert(it[^1], names, new List<object[]> { row.Select(e => e.Eval(c)).ToArray() });
                     c.S.Done(n, 0xC3);
                 };
             case "DELETE":
-                Accept("FROM");
+                Expect("FROM");
                 var dq = new SelectQ { From = Multi() };
                 if (Accept("WHERE")) dq.Where = Expression();
                 return c =>
@@ -292,10 +276,9 @@ sealed class Parser
         var col = new Col(Name(), Type());
         while (true)
         {
-            if (Accept("COLLATE")) Collation();
-            else if (Accept("IDENTITY"))
+            if (Accept("IDENTITY"))
             {
-                if (AcceptOp("(")) { Int(); ExpectOp(","); Int(); ExpectOp(")"); }
+                ExpectOp("("); Int(); ExpectOp(","); Int(); ExpectOp(")");
                 col.Identity = true; col.Nullable = false;
             }
             else if (Accept("NULL")) col.Nullable = !col.Identity;
@@ -307,39 +290,24 @@ sealed class Parser
     SelectQ Select()
     {
         var q = new SelectQ();
-        if (Accept("TOP")) q.Top = Int();
         do
         {
-            if (AcceptOp("*")) { q.Items.Add((null, null, null, true)); continue; }
-            if (Peek().Kind == K.Var && IsOp("=", 1)) { string v = Next().Text; p++; q.Items.Add((Expression(), null, v, false)); continue; }
-            var e = Expression();
-            string alias = null;
-            if (Accept("AS") || Peek().Kind is K.QIdent or K.Str || Peek().Kind == K.Ident && !Reserved.Contains(Peek().Text)) alias = Next().Text;
-            q.Items.Add((e, alias, null, false));
+            if (AcceptOp("*")) { q.Items.Add((null, null, true)); continue; }
+            if (Peek().Kind == K.Var && IsOp("=", 1)) { string v = Next().Text; p++; q.Items.Add((Expression(), v, false)); continue; }
+            q.Items.Add((Expression(), null, false));
         } while (AcceptOp(","));
-        if (Accept("FROM"))
-        {
-            q.From = Multi();
-            if (Accept("AS") || Peek().Kind == K.Ident && !Reserved.Contains(Peek().Text)) Name();
-        }
+        if (Accept("FROM")) q.From = Multi();
         if (Accept("WHERE")) q.Where = Expression();
         if (Accept("ORDER"))
         {
             Expect("BY");
-            do { var e = Expression(); bool desc = Accept("DESC"); if (!desc) Accept("ASC"); q.Order.Add((e, desc)); } while (AcceptOp(","));
+            do q.Order.Add(Expression()); while (AcceptOp(","));
         }
         return q;
     }
 
-    // Expressions: OR > AND > NOT > predicate > + - > * / % > unary > primary.
+    // Expressions: AND > NOT > predicate > + > primary.
     Expr Expression()
-    {
-        var l = And();
-        while (Accept("OR")) { var (a, b) = (l, And()); l = new Expr { Eval = c => Session.True(a.Eval(c)) || Session.True(b.Eval(c)) ? true : a.Eval(c) == null || b.Eval(c) == null ? null : false }; }
-        return l;
-    }
-
-    Expr And()
     {
         var l = Not();
         while (Accept("AND")) { var (a, b) = (l, Not()); l = new Expr { Eval = c => { var x = a.Eval(c); if (x is false) return false; var y = b.Eval(c); return y is false ? false : x == null || y == null ? null : true; } }; }
@@ -361,29 +329,16 @@ sealed class Parser
             return new Expr { Eval = c => { var rs = c.S.Load(q.From, out _); return q.Pick(c, rs).Count > 0; } };
         }
         var l = Sum();
-        if (Peek().Kind == K.Op && Peek().Text is "=" or "<>" or "!=" or "<" or ">" or "<=" or ">=")
+        if (IsOp("=") || IsOp("<"))
         {
-            string op = Next().Text; var r = Sum();
-            return new Expr
-            {
-                Eval = c => Session.Compare(c.S, l.Eval(c), r.Eval(c)) is int k ? op switch
-                {
-                    "=" => k == 0, "<>" or "!=" => k != 0, "<" => k < 0, ">" => k > 0, "<=" => k <= 0, _ => k >= 0
-                } : null
-            };
+            bool less = Next().Text == "<"; var r = Sum();
+            return new Expr { Eval = c => Session.Compare(c.S, l.Eval(c), r.Eval(c)) is int k ? (less ? k < 0 : k == 0) : null };
         }
-        bool not = Accept("NOT");
         if (Accept("LIKE"))
         {
             var r = Sum();
-            return new Expr { Eval = c => l.Eval(c) is { } v && r.Eval(c) is { } pat ? Session.Like(c.S, Session.Str(v), Session.Str(pat)) != not : null };
+            return new Expr { Eval = c => l.Eval(c) is { } v && r.Eval(c) is { } pat ? Session.Like(c.S, Session.Str(v), Session.Str(pat)) : null };
         }
-        if (Accept("IN"))
-        {
-            ExpectOp("("); var list = new List<Expr>(); do list.Add(Sum()); while (AcceptOp(",")); ExpectOp(")");
-            return new Expr { Eval = c => { var v = l.Eval(c); return v == null ? null : list.Any(e => Session.Compare(c.S, v, e.Eval(c)) == 0) != not; } };
-        }
-        if (not) throw Syntax();
         if (Accept("IS"))
         {
             bool isNot = Accept("NOT"); Expect("NULL");
@@ -392,25 +347,12 @@ sealed class Parser
         return l;
     }
 
+    /// <summary>String concatenation with +, the only arithmetic the project sends.</summary>
     Expr Sum()
     {
-        var l = Product();
-        while (IsOp("+") || IsOp("-")) { string op = Next().Text; var (a, b) = (l, Product()); l = new Expr { Eval = c => Session.Arith(op, a.Eval(c), b.Eval(c)) }; }
+        var l = Primary();
+        while (AcceptOp("+")) { var (a, b) = (l, Primary()); l = new Expr { Eval = c => Session.Concat(a.Eval(c), b.Eval(c)) }; }
         return l;
-    }
-
-    Expr Product()
-    {
-        var l = Unary();
-        while (IsOp("*") || IsOp("/") || IsOp("%")) { string op = Next().Text; var (a, b) = (l, Unary()); l = new Expr { Eval = c => Session.Arith(op, a.Eval(c), b.Eval(c)) }; }
-        return l;
-    }
-
-    Expr Unary()
-    {
-        if (!AcceptOp("-")) return Primary();
-        var e = Unary();
-        return new Expr { Eval = c => Session.Arith("-", 0L, e.Eval(c)) };
     }
 
     Expr Primary()
@@ -419,8 +361,7 @@ sealed class Parser
         switch (tok.Kind)
         {
             case K.Num:
-                object n = tok.Text.Contains('e', StringComparison.OrdinalIgnoreCase) ? double.Parse(tok.Text, CultureInfo.InvariantCulture)
-                    : tok.Text.Contains('.') ? decimal.Parse(tok.Text, CultureInfo.InvariantCulture) : (object)long.Parse(tok.Text, CultureInfo.InvariantCulture);
+                object n = long.Parse(tok.Text, CultureInfo.InvariantCulture);
                 return new Expr { Eval = _ => n };
             case K.Str: case K.NStr:
                 var s = tok.Text;
@@ -429,10 +370,6 @@ sealed class Parser
                 string v = tok.Text;
                 if (v.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase)) return new Expr { Eval = _ => 0L, Type = SqlType.Int };
                 return new Expr { Eval = c => c.Vars.TryGetValue(v, out var x) ? x.V : throw new SqlError(137, $"Must declare the scalar variable \"{v}\".") };
-            case K.Op when tok.Text == "(":
-                var e = Expression(); ExpectOp(")"); return e;
-            case K.Ident when tok.Text.Equals("NULL", StringComparison.OrdinalIgnoreCase):
-                return new Expr { Eval = _ => null };
             case K.Ident when IsOp("("):
                 return Function(tok.Text.ToUpperInvariant());
             case K.Ident when !Reserved.Contains(tok.Text): case K.QIdent:
@@ -447,11 +384,9 @@ sealed class Parser
     Expr Function(string name)
     {
         ExpectOp("(");
-        if (name == "CONVERT" || name == "CAST")
+        if (name == "CONVERT")
         {
-            SqlType to; Expr val; Expr style = null;
-            if (name == "CAST") { val = Expression(); Expect("AS"); to = Type(); }
-            else { to = Type(); ExpectOp(","); val = Expression(); if (AcceptOp(",")) style = Expression(); }
+            SqlType to = Type(); ExpectOp(","); Expr val = Expression(), style = AcceptOp(",") ? Expression() : null;
             ExpectOp(")");
             return new Expr { Type = to, Eval = c => to.Coerce(Session.Convert(val.Eval(c), to, style?.Eval(c)), true) };
         }

@@ -26,8 +26,7 @@ static class Store
         dir = Path.GetFullPath(folder);
         Directory.CreateDirectory(dir);
         catalog = Connect("catalog.sqlite");
-        Exec(catalog, "CREATE TABLE IF NOT EXISTS databases (id INTEGER PRIMARY KEY, name TEXT NOT NULL UNIQUE COLLATE NOCASE, " +
-            "collation TEXT NOT NULL, mode TEXT NOT NULL DEFAULT 'MULTI_USER', created TEXT NOT NULL)");
+        Exec(catalog, "CREATE TABLE IF NOT EXISTS databases (id INTEGER PRIMARY KEY, name TEXT NOT NULL UNIQUE COLLATE NOCASE, collation TEXT NOT NULL)");
         if (Find("master") == null) CreateDatabase("master", DefaultCollation);
     }
 
@@ -68,21 +67,20 @@ static class Store
 
     public static Database Find(string name)
     {
-        var row = Query(catalog, "SELECT id, name, collation, mode, created FROM databases WHERE name = $0", name).FirstOrDefault();
+        var row = Query(catalog, "SELECT id, name, collation FROM databases WHERE name = $0", name).FirstOrDefault();
         if (row == null) return null;
         long id = (long)row[0];
         if (!open.TryGetValue(id, out var db)) open[id] = db = new Database(id, Connect($"db{id}.sqlite"));
-        db.Name = (string)row[1]; db.Collation = (string)row[2]; db.Mode = (string)row[3];
+        db.Name = (string)row[1]; db.Collation = (string)row[2];
         return db;
     }
 
-    public static List<object[]> Databases() => Query(catalog, "SELECT name, id, created, collation, mode FROM databases ORDER BY id");
+    public static List<string> Databases() => Query(catalog, "SELECT name FROM databases ORDER BY id").Select(r => (string)r[0]).ToList();
 
     public static void CreateDatabase(string name, string collation)
     {
         if (Find(name) != null) throw new SqlError(1801, $"Database '{name}' already exists. Choose a different database name.");
-        Exec(catalog, "INSERT INTO databases (name, collation, created) VALUES ($0, $1, $2)", name, collation,
-            DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture));
+        Exec(catalog, "INSERT INTO databases (name, collation) VALUES ($0, $1)", name, collation);
         Exec(Find(name).Conn, "CREATE TABLE IF NOT EXISTS __columns (tbl TEXT NOT NULL COLLATE NOCASE, ord INTEGER NOT NULL, " +
             "name TEXT NOT NULL, type TEXT NOT NULL, nullable INTEGER NOT NULL, ident INTEGER)");
     }
@@ -90,9 +88,9 @@ static class Store
     public static Database Require(string name) => Find(name)
         ?? throw new SqlError(911, $"Database '{name}' does not exist. Make sure that the name is entered correctly.");
 
-    public static void SetDatabase(string name, string field, string value)
+    public static void SetCollation(string name, string collation)
     {
-        Exec(catalog, $"UPDATE databases SET {field} = $1 WHERE name = $0", Require(name).Name, value);
+        Exec(catalog, "UPDATE databases SET collation = $1 WHERE name = $0", Require(name).Name, collation);
         Find(name);
     }
 }
@@ -101,7 +99,7 @@ static class Store
 sealed class Database
 {
     public readonly long Id; public readonly SqliteConnection Conn;
-    public string Name, Collation, Mode;
+    public string Name, Collation;
     public Database(long id, SqliteConnection conn) { Id = id; Conn = conn; }
 
     public bool CaseInsensitive => !Collation.Contains("_CS");
@@ -173,12 +171,12 @@ sealed class Database
         return rs;
     }
 
-    /// <summary>INSERT of whole rows; names null = all columns but the identity, in order.</summary>
+    /// <summary>INSERT of rows into the named columns.</summary>
     public int Insert(string name, List<string> names, List<object[]> rows)
     {
         var t = RequireTable(name);
         var cols = Columns(t);
-        var targets = (names ?? cols.Where(c => !c.Identity).Select(c => c.Name).ToList()).Select(n =>
+        var targets = names.Select(n =>
             cols.FirstOrDefault(c => c.Name.Equals(n, StringComparison.OrdinalIgnoreCase)) ?? throw new SqlError(207, $"Invalid column name '{n}'.")).ToList();
         if (targets.FirstOrDefault(c => c.Identity) is { } id)
             throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{t}' when IDENTITY_INSERT is set to OFF.");

@@ -93,18 +93,16 @@ sealed class SqlType
     public SqlType(string name, int len = 0, int prec = 0, int scale = 0)
     {
         Name = name.ToLowerInvariant(); Len = len; Prec = (byte)prec; Scale = (byte)scale;
-        if (Name == "numeric") Name = "decimal";
         if (Name == "decimal" && prec == 0) Prec = 18;
         if (IsChar && len == 0) Len = 1;
         if (!IsChar && !IsBinary && Name != "decimal" && FixedLen == 0)
             throw new SqlError(2715, $"Column, parameter, or variable: Cannot find data type {name}.");
     }
 
-    public static readonly SqlType Int = new("int"), BigInt = new("bigint"), Float = new("float"),
-        DateTime_ = new("datetime"), Guid_ = new("uniqueidentifier"), Bit = new("bit"), VarBinMax = new("varbinary", -1);
+    public static readonly SqlType Int = new("int"), DateTime_ = new("datetime");
     public static SqlType NVarChar(int n) => new("nvarchar", n);
 
-    public bool IsChar => Name is "char" or "varchar" or "nchar" or "nvarchar";
+    public bool IsChar => Name is "char" or "varchar" or "nvarchar";
     public bool IsUnicode => Name[0] == 'n';
     public bool IsBinary => Name is "binary" or "varbinary";
     public bool IsMax => Len == -1;
@@ -127,17 +125,13 @@ sealed class SqlType
         return s.StartsWith("decimal") ? new SqlType("decimal", 0, n, a.Length > 1 ? int.Parse(a[1]) : 0) : new SqlType(s[..i], n);
     }
 
-    // INFORMATION_SCHEMA figures.
+    // INFORMATION_SCHEMA.COLUMNS figure.
     public object CharMaxLength => IsChar || IsBinary ? Len : null;
-    public object NumericPrecision => Name switch
-    {
-        "tinyint" => 3, "smallint" => 5, "int" => 10, "bigint" => 19, "real" => 24, "float" => 53, "decimal" => Prec, _ => null
-    };
 
     byte TdsType => Name switch
     {
         "tinyint" or "smallint" or "int" or "bigint" => 0x26, "bit" => 0x68, "real" or "float" => 0x6D,
-        "decimal" => 0x6A, "datetime" => 0x6F, "uniqueidentifier" => 0x24, "nvarchar" => 0xE7, "nchar" => 0xEF,
+        "decimal" => 0x6A, "datetime" => 0x6F, "uniqueidentifier" => 0x24, "nvarchar" => 0xE7,
         "varchar" => 0xA7, "char" => 0xAF, "varbinary" => 0xA5, _ => 0xAD
     };
     int ByteLen => IsMax ? 0xFFFF : IsUnicode && IsChar ? Len * 2 : Len;
@@ -168,13 +162,13 @@ sealed class SqlType
         switch (t)
         {
             case 0x26: return new SqlType(r.B() switch { 1 => "tinyint", 2 => "smallint", 4 => "int", _ => "bigint" });
-            case 0x68: r.B(); return Bit;
+            case 0x68: r.B(); return new SqlType("bit");
             case 0x6D: return new SqlType(r.B() == 4 ? "real" : "float");
-            case 0x6A: case 0x6C: r.B(); int p = r.B(); return new SqlType("decimal", 0, p, r.B());
+            case 0x6A: r.B(); int p = r.B(); return new SqlType("decimal", 0, p, r.B());
             case 0x6F: r.B(); return DateTime_;
-            case 0x24: r.B(); return Guid_;
+            case 0x24: r.B(); return new SqlType("uniqueidentifier");
         }
-        string name = t switch { 0xE7 => "nvarchar", 0xEF => "nchar", 0xA7 => "varchar", 0xAF => "char", 0xA5 => "varbinary", 0xAD => "binary", _ => null }
+        string name = t switch { 0xE7 => "nvarchar", 0xA7 => "varchar", 0xAF => "char", 0xA5 => "varbinary", 0xAD => "binary", _ => null }
             ?? throw new SqlError(8009, $"The incoming tabular data stream (TDS) has a data type 0x{t:X2} that this server does not support.");
         int len = r.U16();
         if (name is not ("varbinary" or "binary")) r.Bytes(5);
@@ -213,8 +207,7 @@ sealed class SqlType
                 var d = (decimal)m / (decimal)BigInteger.Pow(10, Scale);
                 return raw[0] == 1 ? d : -d;
             case "datetime":
-                return raw.Length == 4 ? Epoch.AddDays(BitConverter.ToUInt16(raw)).AddMinutes(BitConverter.ToUInt16(raw, 2))
-                    : Epoch.AddDays(BitConverter.ToInt32(raw)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(raw, 4) * 10 / 3.0));
+                return Epoch.AddDays(BitConverter.ToInt32(raw)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(raw, 4) * 10 / 3.0));
             case "uniqueidentifier": return new Guid(raw);
             default:
                 long v = raw.Length switch { 1 => raw[0], 2 => BitConverter.ToInt16(raw), 4 => BitConverter.ToInt32(raw), _ => BitConverter.ToInt64(raw) };
@@ -285,7 +278,7 @@ sealed class SqlType
                     if (!truncate) throw new SqlError(8152, "String or binary data would be truncated.");
                     s = s[..Len];
                 }
-                return Name.EndsWith("char") && !Name.Contains("var") ? s.PadRight(Len) : s;
+                return Name == "char" ? s.PadRight(Len) : s;
             }
             if (IsBinary)
             {
@@ -324,11 +317,4 @@ sealed class SqlType
 
     static bool IsUnicodeString(object v) => v.ToString().Any(c => c > 0xFF);
 
-    /// <summary>The type SQL Server gives an expression's value when no column type applies.</summary>
-    public static SqlType Of(object v) => v switch
-    {
-        null => Int, long l => l is >= int.MinValue and <= int.MaxValue ? Int : BigInt, double => Float,
-        decimal d => new SqlType("decimal", 0, 38, Math.Min((int)d.Scale, 10)), DateTime => DateTime_, Guid => Guid_,
-        byte[] => VarBinMax, string s => s.Length > 4000 ? NVarChar(-1) : NVarChar(4000), _ => NVarChar(4000)
-    };
 }
