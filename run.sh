@@ -5,9 +5,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 what=${1:-test}
 
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null; then
+if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v xauth >/dev/null; then
     apt-get update
-    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb
+    DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth
 fi
 
 dotnet build ZENVIVIK.sln -c Release -v quiet -nologo
