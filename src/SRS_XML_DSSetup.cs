@@ -19,11 +19,6 @@ namespace ZENVIVIK
 
         public SRS_XML_DSSetup(string XMLFileName, string XSDFileName, ref ReportDocument RPTDocument)
         {
-            if (RPTDocument == null)
-            {
-                throw new System.InvalidProgramException("The Report Document is null or not created.");
-            }
-
             _XMLFileName = XMLFileName;
             _XSDFileName = XSDFileName;
             _ReportDocument = RPTDocument;

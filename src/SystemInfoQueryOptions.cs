@@ -422,7 +422,7 @@ namespace ZENVIVIK
         private string GetUserDefined(string text, string objectName)
         {
             string UserDefined;
-            if (objectName != null && TranslatedText.TryGetValue(objectName, out UserDefined))
+            if (TranslatedText.TryGetValue(objectName, out UserDefined))
             {
                 hasUserDefined = true;
                 return UserDefined;
@@ -438,7 +438,7 @@ namespace ZENVIVIK
         private string getTranslation(string text, bool flag)
         {
             string Translated;
-            if (text != null && TranslatedText.TryGetValue(text, out Translated) && !string.IsNullOrEmpty(Translated))
+            if (TranslatedText.TryGetValue(text, out Translated) && !string.IsNullOrEmpty(Translated))
             {
                 return Translated;
             }
