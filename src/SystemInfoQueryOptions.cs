@@ -444,6 +444,7 @@ namespace ZENVIVIK
             }
             return text;
         }
+
         /// <summary>
         /// Translates each non-empty chart text (title, group, data, footnote, series and subtitle)
         /// and writes all of them back in one modify call. Empty texts are left unchanged.
