@@ -22,9 +22,16 @@ public class JitRuntimeTests
         for (int i = 0; i < 100; i++)
         {
             ReportDocument doc = (ReportDocument)field.GetValue(null);
-            if (doc != null && done(doc))
+            try
             {
-                return doc;
+                if (doc != null && done(doc))
+                {
+                    return doc;
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // The thread changed the report while it was read; read again.
             }
             Thread.Sleep(100);
         }
@@ -46,7 +53,8 @@ public class JitRuntimeTests
 
         SRS_JitRuntime.Jit();
 
-        ReportDocument doc = WarmedUp(d => d.ReportClientDocument.DatabaseController.Database.Tables.Any(t => t.ConnectionInfo.Attributes["Database DLL"] as string == "crdb_xml.dll"));
+        // The template already names the XML driver with a bare file name; the warm-up is done once that name is a full path.
+        ReportDocument doc = WarmedUp(d => d.ReportClientDocument.DatabaseController.Database.Tables.Any(t => Path.IsPathRooted((t.ConnectionInfo.Attributes["QE_LogonProperties"] as PropertyBag)?["File Path"] as string ?? "")));
         Table table = doc.ReportClientDocument.DatabaseController.Database.Tables.Single();
         Assert.Equal("tem_srs", table.Name);
         PropertyBag logon = (PropertyBag)table.ConnectionInfo.Attributes["QE_LogonProperties"];
