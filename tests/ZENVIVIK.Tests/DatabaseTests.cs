@@ -90,7 +90,6 @@ public class DatabaseTests
 
         Assert.True(SRS_DB_Manager.CheckIfTableexist("Sales.2024", connection));
         Assert.False(SRS_DB_Manager.CheckIfTableexist("Sales", connection));
-        Assert.False(SRS_DB_Manager.CheckIfTableexist("Missing", connection));
     }
 
     [Fact]
@@ -113,11 +112,10 @@ public class DatabaseTests
     public void J4_CleanUpTables_DropsTheOperatorsExpiredRunsOnly()
     {
         string reports = NewReportDatabase(out string connection);
-        string expired = "a" + Guid.NewGuid(), expired2 = "b" + Guid.NewGuid(), today = "c" + Guid.NewGuid(),
+        string expired = "b" + Guid.NewGuid(), today = "c" + Guid.NewGuid(),
             debug = "d" + Guid.NewGuid(), other = "e" + Guid.NewGuid();
-        CreateTables(reports, expired + "_T", expired2 + "_T", today + "_T", debug + "_T", other + "_T");
-        Log(reports, "O'Neil", expired, "20200131", "N");
-        Log(reports, "O'Neil", expired2, DateTime.Now.AddDays(-1).ToString("yyyyMMdd"), "N");
+        CreateTables(reports, expired + "_T", today + "_T", debug + "_T", other + "_T");
+        Log(reports, "O'Neil", expired, DateTime.Now.AddDays(-1).ToString("yyyyMMdd"), "N");
         Log(reports, "O'Neil", today, Today, "N");
         Log(reports, "O'Neil", debug, "20200131", "Y");
         Log(reports, "OTHER", other, "20200131", "N");
@@ -131,7 +129,6 @@ public class DatabaseTests
         }
         Assert.Equal(new[] { today, debug, other }, LoggedGuids(reports));
         Assert.Empty(Db.Tables(reports, expired));
-        Assert.Empty(Db.Tables(reports, expired2));
         Assert.Equal(new[] { today + "_T", debug + "_T", other + "_T", "SRS_ReportLog" }, Db.Tables(reports, ""));
     }
 

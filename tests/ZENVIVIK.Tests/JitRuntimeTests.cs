@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.ReportAppServer.DataDefModel;
 using Microsoft.Win32;
@@ -81,37 +82,64 @@ public class JitRuntimeTests
     }
 
     [Fact]
-    public void RepairCRConfigXMLFile_NeedsNoAnswerWhenJavaIsMissingOrTheConfigIsRight()
+    public void RepairCRConfigXMLFile_AsksOnlyWhenTheConfiguredJavaFolderHasNoJava()
     {
-        Registry.LocalMachine.DeleteSubKeyTree(JavaKey, false);
-        SRS_JitRuntime.RepairCRConfigXMLFile();
+        // The title of the box that the call shows, answered No (which starts nothing); null when none is shown.
+        string RepairPrompt()
+        {
+            string title = null;
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        title = box.Text;
+                        box.DialogResult = DialogResult.No;
+                    }
+                };
+                timer.Start();
+                SRS_JitRuntime.RepairCRConfigXMLFile();
+            }
+            return title;
+        }
 
         string root = Path.Combine(Path.GetTempPath(), "SRSJava" + Guid.NewGuid().ToString("N"));
         string javaBin = Path.Combine(root, "jre", "bin");
+        string otherJavaBin = Path.Combine(root, "other", "bin");
         string engineFolder = Path.Combine(root, "SAP BusinessObjects Enterprise XI 4.0");
         Directory.CreateDirectory(javaBin);
+        Directory.CreateDirectory(otherJavaBin);
         Directory.CreateDirectory(Path.Combine(engineFolder, "common"));
         Directory.CreateDirectory(Path.Combine(engineFolder, "java"));
         File.WriteAllText(Path.Combine(javaBin, "java.exe"), "");
+        // Named as SetJavaVariableInConfigFile looks it up; this file system tells case apart.
+        File.WriteAllText(Path.Combine(otherJavaBin, "Java.exe"), "");
         string config = Path.Combine(engineFolder, "java", "CrConfig.xml");
-        string configText = "<CrystalReportEngine-configuration><Javaserver-configuration><DataDriverCommon><JavaDir32>"
-            + javaBin.Replace('/', '\\') + "</JavaDir32></DataDriverCommon></Javaserver-configuration></CrystalReportEngine-configuration>";
-        File.WriteAllText(config, configText);
+        Action<string> configure = javaDir => File.WriteAllText(config, "<CrystalReportEngine-configuration><Javaserver-configuration><DataDriverCommon><JavaDir32>"
+            + javaDir.Replace('/', '\\') + "</JavaDir32></DataDriverCommon></Javaserver-configuration></CrystalReportEngine-configuration>");
         try
         {
-            using (RegistryKey java = Registry.LocalMachine.CreateSubKey(JavaKey + @"\Java Runtime Environment\1.8"))
-            {
-                java.SetValue("JavaHome", Path.Combine(root, "jre").Replace('/', '\\'));
-            }
             using (RegistryKey engine = Registry.LocalMachine.CreateSubKey(EngineKey))
             {
                 engine.SetValue("CommonFiles", Path.Combine(engineFolder, "common").Replace('/', '\\'));
             }
+            configure(Path.Combine(root, "nowhere"));
 
-            // The configured Java folder holds java.exe, so nobody is asked and nothing is started.
-            SRS_JitRuntime.RepairCRConfigXMLFile();
+            // Java is missing: nobody is asked, though the config needs repair.
+            Registry.LocalMachine.DeleteSubKeyTree(JavaKey, false);
+            Assert.Null(RepairPrompt());
 
-            Assert.Equal(configText, File.ReadAllText(config));
+            // The configured Java folder has no java.exe: the user is asked.
+            using (RegistryKey java = Registry.LocalMachine.CreateSubKey(JavaKey + @"\Java Runtime Environment\1.8"))
+            {
+                java.SetValue("JavaHome", Path.Combine(root, "jre").Replace('/', '\\'));
+            }
+            Assert.Equal("SRS Runtime Check", RepairPrompt());
+
+            // The configured Java folder holds java.exe, though it is not JavaHome\bin: nobody is asked.
+            configure(otherJavaBin);
+            Assert.Null(RepairPrompt());
         }
         finally
         {

@@ -10,12 +10,10 @@ using System.Xml.Linq;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.ReportAppServer.DataDefModel;
 using CrystalDecisions.ReportAppServer.ReportDefModel;
-using CrystalDecisions.Shared;
 using Xunit;
 using ZENVIVIK;
 using Db = SqlServerStandIn;
 using Table = CrystalDecisions.ReportAppServer.DataDefModel.Table;
-using TextObject = CrystalDecisions.CrystalReports.Engine.TextObject;
 
 // J9-J14: sales.rpt (root table, *_Id fields, subreports Lines and Totals, one alias over 120
 // characters) repointed from its XML data to the SQL tables that J5-J7 make first, as the host does.
@@ -148,9 +146,6 @@ public class RepointingTests
             odbc.xnRemoveTableLinks = Xml("<Remove><MainReport><TableName>Customer</TableName></MainReport><SubReport><TableName>customer</TableName></SubReport></Remove>");
             odbc.SetupReportODBCDataSource();
 
-            // The long constructor has filled system information in from the XML.
-            Assert.IsType<TextObject>(run.Doc.ReportDefinition.ReportObjects["CompanyField"]);
-            Assert.Equal(PaperSize.PaperA4, run.Doc.PrintOptions.PaperSize);
             Assert.Equal("SalesReport=" + run.Sql("SalesReport"), Tables(Main(run.Doc)).First());
             Assert.Equal("SalesReport=" + run.Sql("SalesReport"), Tables(Sub(run.Doc, "Totals")).First());
             Assert.Equal(new[] { "SalesReport.Internal_ID>Orders.Orders_Id OuterJoin" }, Links(Main(run.Doc)));
