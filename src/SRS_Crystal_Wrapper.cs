@@ -66,8 +66,12 @@ namespace ZENVIVIK
                     //Set # of copies
                     PRO.NumberOfCopies = PD.PrinterSettings.Copies;
 
-                    //Set the page range to print
-                    PRO.AddPrinterPageRange(PD.PrinterSettings.FromPage, PD.PrinterSettings.ToPage);
+                    // For all pages no range is added, so the whole report prints.
+                    if (PD.PrinterSettings.PrintRange != PrintRange.AllPages)
+                    {
+                        //Set the page range to print
+                        PRO.AddPrinterPageRange(PD.PrinterSettings.FromPage, PD.PrinterSettings.ToPage);
+                    }
 
                     //Is printing collated
                     PRO.Collated = PD.PrinterSettings.Collate;

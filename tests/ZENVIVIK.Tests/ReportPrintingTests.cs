@@ -57,10 +57,14 @@ public class ReportPrintingTests
         dialog.PrinterSettings.FromPage = 2;
         dialog.PrinterSettings.ToPage = 4;
         dialog.PrinterSettings.Collate = true;
+        dialog.PrinterSettings.PrintRange = PrintRange.SomePages;
 
         string line = Printed(() => new SRS_Crystal_Wrapper(LoadAbc(), dialog).PrintSRSReport());
+        // The dialog's default all-pages choice leaves FromPage and ToPage at 0.
+        string all = Printed(() => new SRS_Crystal_Wrapper(LoadAbc(), new PrintDialog()).PrintSRSReport());
 
         Assert.Equal("PRINT title=\"\" printer=\"Office Printer\" copies=3 collated=True pages=2-4", line);
+        Assert.EndsWith(" pages=all", all);
     }
 
     [Fact]
