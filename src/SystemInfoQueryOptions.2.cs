@@ -14,13 +14,13 @@ namespace ZENVIVIK
         /// replaced in its area by a deep clone at the same index. Thirteen condition formula types
         /// are checked one after another, each with the same steps. Sections for which
         /// ContainsSubReport returns true are never rewritten or swapped. Any exception ends the
-        /// whole pass silently. Swaps already made stay in the report definition, and later
-        /// sections are not visited.
+        /// whole pass and is passed on to the caller. Swaps already made stay in the report
+        /// definition, and later sections are not visited.
         /// </summary>
         private void SetupSectionFormulasSystemInfo()
         {
-            // This catch is the method's only failure handling. A throw from any COM call, lookup
-            // or formula rewrite below abandons the rest of the walk, with no message or log.
+            // A throw from any COM call, lookup or formula rewrite below abandons the rest of the
+            // walk and is passed on to the caller.
             try
             {
                 // One counter is shared by every area and every formula type in this call. Each
@@ -34,10 +34,11 @@ namespace ZENVIVIK
                 {
                     // The swap below puts the rebuilt section back at the index the original
                     // section had, so section order within an area is kept.
-                    foreach (Section section in area.Sections)
+                    foreach (Section areaSection in area.Sections)
                     {
-                        // This is read once per section. All thirteen blocks below test and
-                        // rewrite the formulas on this same format object.
+                        // After each swap these are set to the clone, so the blocks below test and
+                        // rewrite the formulas of the section that stands in the area.
+                        Section section = areaSection;
                         SectionFormat sectionFormat = section.Format;
                         // Sections with no condition formulas at all are skipped, so none of the
                         // lookups below run for them.
@@ -136,6 +137,8 @@ namespace ZENVIVIK
                                         // the count is back to n.
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // A count of 2 after the add means the clone and the
                                         // placeholder are both present. The placeholder can then
                                         // go without emptying the area.
@@ -227,6 +230,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // The placeholder is removed only once the clone sits
                                         // alongside it.
                                         if (area.Sections.Count == 2)
@@ -307,6 +312,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as in the blocks above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -383,6 +390,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // The placeholder goes once clone and placeholder are both
                                         // present.
                                         if (area.Sections.Count == 2)
@@ -460,6 +469,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -536,6 +547,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -612,6 +625,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -688,6 +703,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -764,6 +781,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -840,6 +859,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -916,6 +937,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -994,6 +1017,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above.
                                         if (area.Sections.Count == 2)
                                         {
@@ -1071,6 +1096,8 @@ namespace ZENVIVIK
                                             .ReportSectionController.Remove(section);
                                         _ReportDocument.ReportClientDocument.ReportDefController
                                             .ReportSectionController.Add(clonedSection, area, insertIndex);
+                                        section = clonedSection;
+                                        sectionFormat = section.Format;
                                         // Placeholder clean-up, as above. After this block the
                                         // walk moves to the next section in the area.
                                         if (area.Sections.Count == 2)
@@ -1098,9 +1125,9 @@ namespace ZENVIVIK
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                
+                throw;
             }
         }
     }

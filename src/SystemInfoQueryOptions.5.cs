@@ -160,7 +160,6 @@ namespace ZENVIVIK
                             _TextObject.ObjectFormat.HorizontalAlignment = CrystalDecisions.Shared.Alignment.Decimal;
                             break;
                     }
-                    _TextObject.ObjectFormat.HorizontalAlignment = CrystalDecisions.Shared.Alignment.LeftAlign;
                     _TextObject.ApplyFont(fn);
                     _TextObject.Color = c;
                 }
@@ -322,6 +321,7 @@ namespace ZENVIVIK
                         textElementWithFieldValue = string.Empty;
                         _Field = string.Empty;
                         addSpace = false;
+                        reverseSpace = false;
                     }
                     // The paragraph-level text format of the source is copied onto the rebuilt
                     // object on every paragraph pass.

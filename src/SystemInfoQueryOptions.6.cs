@@ -172,9 +172,7 @@ namespace ZENVIVIK
                             if (paraTextObj.Text != null)
                             {
                                 // A trailing space is kept around translation, e.g. "Total "
-                                // translates "Total" and appends one space. spaceAtFront is never
-                                // reset inside the loop, so once set it stays set for the rest of
-                                // the object.
+                                // translates "Total" and appends one space.
                                 if (paraTextObj.Text.EndsWith(" "))
                                 {
                                     spaceAtBack = true;
@@ -265,6 +263,7 @@ namespace ZENVIVIK
                         textValue = String.Empty;
                         fieldValue = String.Empty;
                         spaceAtBack = false;
+                        spaceAtFront = false;
                     }
                     rasTextObject.TextObjectFormat = boTextObject.TextObjectFormat;
                     // Paragraphs with no surviving elements are left out instead of being added
@@ -346,10 +345,9 @@ namespace ZENVIVIK
                 string systemValue = string.Empty;
                 int Index = 0;
                 int Length = 0;
-                // Each pass removes every copy of one token, and the loop ends once the section
-                // name no longer appears. A section name occurring outside a token of this exact
-                // shape makes IndexOf return -1 and Substring throw.
-                while (CurrentFormulaText.Contains("SystemInformation"))
+                // Each pass removes every copy of one token, and the loop ends once no token of
+                // this exact shape is left. A section name elsewhere in the text stays as written.
+                while (CurrentFormulaText.Contains("{" + XmlRootNode + "/SystemInformation."))
                 {
                     systemValue = "{" + XmlRootNode + "/SystemInformation.";
                     Index = CurrentFormulaText.IndexOf(systemValue) + systemValue.Length;
@@ -359,7 +357,7 @@ namespace ZENVIVIK
 
                     CurrentFormulaText = CurrentFormulaText.Replace("{" + XmlRootNode + "/SystemInformation." + CurrentFormulaText.Substring(Index, Length) + "}", "\"" + systemValue + "\"");
                 }
-                while (CurrentFormulaText.Contains("QueryOptions"))
+                while (CurrentFormulaText.Contains("{" + XmlRootNode + "/QueryOptions."))
                 {
                     systemValue = "{" + XmlRootNode + "/QueryOptions.";
                     Index = CurrentFormulaText.IndexOf(systemValue) + systemValue.Length;
@@ -372,7 +370,7 @@ namespace ZENVIVIK
                 // otherwise they stay in the formula as written.
                 if (TranslatedText.Count > 0)
                 {
-                    while (CurrentFormulaText.Contains("TranslatedText"))
+                    while (CurrentFormulaText.Contains("{" + XmlRootNode + "/TranslatedText."))
                     {
                         systemValue = "{" + XmlRootNode + "/TranslatedText.";
                         Index = CurrentFormulaText.IndexOf(systemValue) + systemValue.Length;

@@ -60,9 +60,10 @@ public class SystemInformationTests
         Assert.Equal("Gesamt", Text(Find(objects, "TotalText")));
 
         var heading = doc.ReportClientDocument.DataDefController.DataDefinition.FormulaFields.Single(f => f.Name == "Heading");
-        Assert.Equal("\"Company: \" + \"Acme Ltd\"", heading.Text);
+        Assert.Equal("\"Company: \" + \"Acme Ltd\" // from SystemInformation", heading.Text);
         Section header = doc.ReportClientDocument.ReportDefinition.Areas.SelectMany(a => a.Sections).Single(s => s.Name == "Header");
         Assert.Equal("\"North\" = \"South\"", header.Format.ConditionFormulas[CrSectionAreaFormatConditionFormulaTypeEnum.crSectionAreaConditionFormulaTypeEnableSuppress].Text);
+        Assert.Equal(CrystalDecisions.Shared.Alignment.RightAlign, doc.ReportDefinition.ReportObjects["WarehouseField"].ObjectFormat.HorizontalAlignment);
 
         var subreportObjects = doc.ReportClientDocument.SubreportController.GetSubreport("Lines").ReportDefController.ReportObjectController.GetAllReportObjects();
         Assert.Equal("By ANN", Text(Find(subreportObjects, "OperatorText")));
@@ -77,7 +78,8 @@ public class SystemInformationTests
     {
         ReportDocument doc = Setup(true, null, 0);
 
-        Assert.Contains("S-Cover-sheet", SectionNames(doc));
+        // Header, rewritten under two formula types, keeps its place after the cover sheet.
+        Assert.Equal(new[] { "S-Cover-sheet", "Header", "Details" }, SectionNames(doc));
         Assert.Equal(CrystalDecisions.Shared.PaperSize.DefaultPaperSize, doc.PrintOptions.PaperSize);
     }
 }
