@@ -263,14 +263,14 @@ namespace ZENVIVIK
 
                 string JavaHome = null;
                 // Looks under the JRE key first and falls back to the Prefs key.
-                using (key = Registry.LocalMachine.OpenSubKey(@"Software\JavaSoft\Java Runtime Environment"))
+                key = Registry.LocalMachine.OpenSubKey(@"Software\JavaSoft\Java Runtime Environment");
+                if (key == null)
                 {
-                    if (key == null)
-                    {
-                        key = Registry.LocalMachine.OpenSubKey(@"Software\JavaSoft\Prefs");
-                        
-                    }
-
+                    key = Registry.LocalMachine.OpenSubKey(@"Software\JavaSoft\Prefs");
+                    
+                }
+                using (key)
+                {
                     if (key != null)
                     {
 
@@ -281,9 +281,8 @@ namespace ZENVIVIK
                         {
                             using (rk = key.OpenSubKey(Value))
                             {
-                                // A subkey without JavaHome throws here on ToString, and the outer
-                                // catch ends the whole search.
-                                JavaHome = rk.GetValue("JavaHome").ToString();
+                                // A subkey without JavaHome gives null and is passed over.
+                                JavaHome = (string)rk.GetValue("JavaHome");
                                 if (JavaHome != null)
                                 {
                                     JavaHome = JavaHome + @"\bin";
