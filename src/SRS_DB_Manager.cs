@@ -166,15 +166,22 @@ namespace ZENVIVIK
 
                             SqlInsert.ExecuteScalar();
                         }
-                        using (SqlCommand SqlInsert = new SqlCommand(SqlQuery, SQLConnection))
+                        // Multi-user mode is restored even when the collation change fails.
+                        try
                         {
+                            using (SqlCommand SqlInsert = new SqlCommand(SqlQuery, SQLConnection))
+                            {
 
-                            SqlInsert.ExecuteScalar();
+                                SqlInsert.ExecuteScalar();
+                            }
                         }
-                        using (SqlCommand SqlInsert = new SqlCommand(SqlQueryB, SQLConnection))
+                        finally
                         {
+                            using (SqlCommand SqlInsert = new SqlCommand(SqlQueryB, SQLConnection))
+                            {
 
-                            SqlInsert.ExecuteScalar();
+                                SqlInsert.ExecuteScalar();
+                            }
                         }
 
                         SQLConnection.Close();
@@ -231,8 +238,7 @@ namespace ZENVIVIK
 
 
         /// <summary>
-        /// Runs the CreateReportLogTable resource script; any failure is swallowed, so setup
-        /// continues without the log table.
+        /// Runs the CreateReportLogTable resource script; a failure is passed on to the caller.
         /// </summary>
         private static void Create_SRS_LogTable(string SQLServerName, string DBName, string UserID, string Password, bool IntegratedSecurity)
         {
@@ -259,7 +265,7 @@ namespace ZENVIVIK
             catch (Exception)
             {
                
-                return;
+                throw;
             }
 
 
@@ -367,13 +373,14 @@ namespace ZENVIVIK
         {
             try
             {
-                // Settings go through static fields, so two calls close together can let the
-                // second overwrite the first before the thread reads them.
-                CleanUpConnectionString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
+                // The thread is handed this call's settings, so a second call close behind
+                // cannot change them before the thread reads them.
+                string ConnectionString = String.Format("Data Source='{0}';Initial Catalog='{1}';User Id={2};Password={3};Integrated Security={4}", SQLServerName, SRSDBName, UserID, Password, IntegratedSecurity) + ";Application Name = BELMEVEL Reporting Services";
+                CleanUpConnectionString = ConnectionString;
                 CleanUpOpeatorCode = BELMEVELOpeator;
                 // Cleanup runs on its own thread, so the caller is not blocked, and failures are
                 // never reported back.
-                Thread t = new Thread(CleanUpThread);
+                Thread t = new Thread(() => CleanUpThread(ConnectionString, BELMEVELOpeator));
                 t.Start();
             }
             catch (Exception)
@@ -384,15 +391,15 @@ namespace ZENVIVIK
         
         }
 
-        private static void CleanUpThread()
+        private static void CleanUpThread(string ConnectionString, string OpeatorCode)
         {
             try
             {
-                using (SqlConnection SQLConnection = new SqlConnection(CleanUpConnectionString))
+                using (SqlConnection SQLConnection = new SqlConnection(ConnectionString))
                 {
                     SQLConnection.Open();
 
-                    using (SqlCommand SqlCmd = new SqlCommand(string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(CleanUpOpeatorCode)), SQLConnection))
+                    using (SqlCommand SqlCmd = new SqlCommand(string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(OpeatorCode)), SQLConnection))
                     {
                         using (SqlDataReader SqlDB = SqlCmd.ExecuteReader())
                         {
@@ -400,7 +407,7 @@ namespace ZENVIVIK
                             {
                                 // Each expired GUID opens a second connection while this reader is
                                 // still open.
-                                DropReportTables(SqlDB[0].ToString(), CleanUpConnectionString);
+                                DropReportTables(SqlDB[0].ToString(), ConnectionString);
                             }
                         }
 

@@ -196,7 +196,7 @@ namespace ZENVIVIK
                     // "c:\out\rep.txt".
                     string debugfilename = XMLFileName.ToLower().Replace(".xml", ".txt");
 
-                    string DecimalCharacter = "";
+                    string DecimalCharacter = ".";
 
                     string tempStringValue = string.Empty;
 
@@ -206,7 +206,7 @@ namespace ZENVIVIK
                     XMLFile.XmlResolver = null;
                     XMLFile.Load(XMLFileName);
 
-                    // DecimalCharacter stays empty unless the document has
+                    // DecimalCharacter stays "." unless the document has
                     // SystemInformation/DecCharToUse under its root element.
                     if (XMLFile.DocumentElement.SelectSingleNode("SystemInformation") != null && XMLFile.DocumentElement.SelectSingleNode("SystemInformation/DecCharToUse") != null)
                     {
@@ -215,8 +215,7 @@ namespace ZENVIVIK
                     XMLFile = null;
 
 
-                    System.IO.StreamWriter sw = new System.IO.StreamWriter(debugfilename);
-
+                    using (System.IO.StreamWriter sw = new System.IO.StreamWriter(debugfilename))
                     // XML Bulk Data Source - Not typed XML data source.
                     using (DataSet XMLDataSet = new DataSet())
                     {
@@ -320,6 +319,7 @@ namespace ZENVIVIK
                                         {
                                             // Cleanup the bulk copy object 
                                             BulkCopy.ColumnMappings.Clear();
+                                            throw;
                                         }
                                     }
                                 }
@@ -329,7 +329,6 @@ namespace ZENVIVIK
                             // Close file
                             sw.Close();
                             sw.Dispose();
-                            sw = null;
                         }
                     }
                 }
@@ -352,7 +351,7 @@ namespace ZENVIVIK
         /// <summary>
         /// Mappings cover only the columns the XSD table also has. If mapped writing fails, it
         /// retries with no mappings, which matches columns by ordinal position. Errors from the
-        /// retry are discarded.
+        /// retry are passed on.
         /// </summary>
         private void PerformBulkLoadData(DataTable XMLDT, DataTable XSDDT)
         {
@@ -403,6 +402,7 @@ namespace ZENVIVIK
                             catch (Exception EX2)
                             {
                                 EX2.ToString();
+                                throw;
                             }
                         }
                     }
@@ -434,6 +434,7 @@ namespace ZENVIVIK
                     {
                         SubreportLinks links = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportLinks(_ReportDocument.Subreports[i].Name);
                         subreportLinks.Add(links);
+                        subreports.Add(_ReportDocument.Subreports[i].Name);
                         _ReportDocument.ReportClientDocument.SubreportController.GetSubreportLinks(_ReportDocument.Subreports[i].Name).RemoveAll();
                     }
                 }
@@ -542,8 +543,7 @@ namespace ZENVIVIK
                 //Reload SubReport Links Collection
                 try
                 {
-                    // This restore loop runs over the subreports list, which is never filled here,
-                    // so the saved links are not re-applied.
+                    // The saved links are re-applied by index, paired with the subreport names.
                     for (int i = 0; i < subreports.Count; i++)
                     {
                         RCD.SubreportController.SetSubreportLinks(subreports[i], subreportLinks[i]);
@@ -670,11 +670,12 @@ namespace ZENVIVIK
 
 
                     // Get the table link collection for the Subreport.
-                    TableLinks objTableLinks = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[i].Name).TableLinks;
+                    // A deep clone, so the walk is not disturbed by the removes and adds below.
+                    TableLinks objTableLinks = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[i].Name).TableLinks.Clone(true);
 
-                    // The link at iSourceFieldCtr is removed and a rebuilt copy is appended. Field
-                    // names are kept, the join becomes a left outer join, and "/" in aliases
-                    // becomes "_".
+                    // The first link is removed and a rebuilt copy is appended, so the link being
+                    // rebuilt is always first. Field names are kept, the join becomes a left outer
+                    // join, and "/" in aliases becomes "_".
                     iSourceFieldCtr = 0;
 
                     foreach (TableLink objTableLink in objTableLinks)
@@ -704,7 +705,7 @@ namespace ZENVIVIK
                             crTableLinkTemp.SourceTableAlias = objTableLink.SourceTableAlias.Replace("/", "_");
 
                             // Remove table link.
-                            _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[i].Name).TableLinks.Remove(iSourceFieldCtr);
+                            _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[i].Name).TableLinks.Remove(0);
 
                             // Add table link.
                             _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[i].Name).TableLinks.Add(crTableLinkTemp);
@@ -938,8 +939,8 @@ namespace ZENVIVIK
                             _ReportDocument.ReportClientDocument.SubreportController.SetTableLocation(_ReportDocument.Subreports[i].Name, TempTable, NewTable);
 
                             // Aliases are normalised by position, so TableIndex must advance in
-                            // step with the table enumeration. A failure for one table skips its
-                            // increment.
+                            // step with the table enumeration. A failure for one table is passed
+                            // on.
                             objSubDoc.DataDefController.Database.Tables[TableIndex].Alias = objSubDoc.DataDefController.Database.Tables[TableIndex].Alias.Replace("/", "_");
 
                             TableIndex++;
@@ -947,7 +948,7 @@ namespace ZENVIVIK
                         catch (Exception)
                         {
 
-
+                            throw;
                         }
 
                         NewTable = null;
@@ -990,6 +991,7 @@ namespace ZENVIVIK
                         }
                         catch (Exception)
                         {
+                            throw;
                         }
 
                     }
@@ -1086,13 +1088,12 @@ namespace ZENVIVIK
                     // Execute the SetTableLocation method from the DatabaseController class for the main table
                     try
                     {
-                        // A failed relocation of a main-report table is ignored, and processing
-                        // moves on to the next table.
+                        // A failed relocation of a main-report table is passed on.
                         objDBController.SetTableLocation(CTable, NewTable);
                     }
                     catch (Exception)
                     {
-
+                        throw;
                     }
 
                     NewTable = null;
@@ -1154,14 +1155,13 @@ namespace ZENVIVIK
                         crTableLinkTemp.TargetTableAlias = TblLink.TargetTableAlias.Replace("/", "_");
                         crTableLinkTemp.SourceTableAlias = TblLink.SourceTableAlias.Replace("/", "_");
 
-                        // A link that cannot be added is skipped, and the rest are still
-                        // attempted.
+                        // A link that cannot be added is passed on.
                         RCD.DatabaseController.AddTableLink(crTableLinkTemp);
 
                     }
                     catch (Exception)
                     {
-
+                        throw;
                     }
 
                 }

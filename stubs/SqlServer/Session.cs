@@ -150,6 +150,7 @@ sealed class Session
     {
         var d = db == null ? null : Store.Find(db);
         if (d == null) return null;
+        if ("USERACCESS".Equals(prop, StringComparison.OrdinalIgnoreCase)) return d.UserAccess;
         return "COLLATION".Equals(prop, StringComparison.OrdinalIgnoreCase) ? d.Collation : null;
     }
 

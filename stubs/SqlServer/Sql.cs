@@ -222,11 +222,13 @@ sealed class Parser
                 {
                     string db = Name();
                     if (Accept("COLLATE")) { string coll = Collation(); return c => Store.SetCollation(db, coll); }
-                    // SET SINGLE_USER / MULTI_USER WITH ROLLBACK IMMEDIATE: no job sees the access mode.
+                    // SET SINGLE_USER / MULTI_USER WITH ROLLBACK IMMEDIATE: the mode is kept, read
+                    // back as DATABASEPROPERTYEX(name, 'UserAccess').
                     Expect("SET");
-                    if (!Accept("SINGLE_USER")) Expect("MULTI_USER");
+                    string access = Accept("SINGLE_USER") ? "SINGLE_USER" : null;
+                    if (access == null) { Expect("MULTI_USER"); access = "MULTI_USER"; }
                     Expect("WITH"); Expect("ROLLBACK"); Expect("IMMEDIATE");
-                    return c => Store.Require(db);
+                    return c => Store.Require(db).UserAccess = access;
                 }
                 Expect("TABLE");
                 var at = Multi(); Expect("ADD"); var col = ColumnDef();

@@ -99,7 +99,7 @@ static class Store
 sealed class Database
 {
     public readonly long Id; public readonly SqliteConnection Conn;
-    public string Name, Collation;
+    public string Name, Collation, UserAccess = "MULTI_USER";
     public Database(long id, SqliteConnection conn) { Id = id; Conn = conn; }
 
     public bool CaseInsensitive => !Collation.Contains("_CS");

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Threading;
+using System.Xml;
 using CrystalDecisions.CrystalReports.Engine;
 using Xunit;
 using ZENVIVIK;
@@ -80,6 +81,11 @@ public class DatabaseTests
         string reports = NewReportDatabase(out string connection);
         Assert.NotEqual("", connection);
         Assert.Equal("", SRS_DB_Manager.CheckIfTheDBExist(Db.Server, host, Db.User, Db.Password, false, reports.ToUpperInvariant()));
+
+        // An unknown host database has no collation to give: the change fails, and the report
+        // database is open to every session again.
+        Assert.Throws<Exception>(() => SRS_DB_Manager.CheckSqlCollations(Db.NewName("Missing"), reports, Db.ConnectionString("master")));
+        Assert.Equal("MULTI_USER", Db.Scalar("master", "SELECT DATABASEPROPERTYEX(@n, 'UserAccess')", "@n", reports));
     }
 
     [Fact]
@@ -194,6 +200,21 @@ public class DatabaseTests
         Assert.Equal(new[] { "A1|1.5|2|first|1", "A2|0|3||2" }, orders.ConvertAll(r => string.Join("|", r).Replace(',', '.')));
         Assert.Equal(1, Db.Scalar(reports, "SELECT COUNT(*) FROM [dbo].[" + guid + "_Lines] WHERE [Item] = @i AND [Count] = @c", "@i", "x", "@c", 7L));
         Assert.Equal(new[] { "Orders records in table: 2", "Lines records in table: 1" }, File.ReadAllLines(Path.Combine(folder, "report.txt")));
+
+        // A document without a decimal character keeps its points.
+        XmlDocument document = new XmlDocument();
+        document.Load(xml);
+        XmlNode information = document.DocumentElement.SelectSingleNode("SystemInformation");
+        information.ParentNode.RemoveChild(information);
+        document.Save(xml);
+        utilities.TableGUID = Guid.NewGuid().ToString();
+        utilities.CreateSQLTablesFromXSD(xsd, new List<string> { "Notes" });
+        utilities.PeformSQLBulkCopy(xml, xsd);
+        Assert.Equal(1.5, Db.Scalar(reports, "SELECT [Amount] FROM [dbo].[" + utilities.TableGUID + "_Orders] WHERE [OrderNo] = @o", "@o", "A1"));
+
+        // A table that cannot be loaded (here: never created) fails the load.
+        utilities.TableGUID = Guid.NewGuid().ToString();
+        Assert.ThrowsAny<Exception>(() => utilities.PeformSQLBulkCopy(xml, xsd));
         Directory.Delete(folder, true);
     }
 }
