@@ -542,7 +542,7 @@ namespace ZENVIVIK
                     // When configured main-report links exist, they replace the generated ones
                     // completely. Otherwise the links are rebuilt from the verified links by
                     // matching *_Id fields.
-                    if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink") != null)
+                    if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink").Count > 0)
                     {
                         XmlNodeList TableLinks = xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink");
                         AddCustomTableLinks(TableLinks);
@@ -1065,7 +1065,7 @@ namespace ZENVIVIK
 
                         if (xnTableLinks != null)
                         {
-                            if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink") != null)
+                            if (xnTableLinks.SelectNodes("MainReport/TableLinks/TableLink").Count > 0)
                             {
                                 XmlNode xnTableLinksNode = xnTableLinks.SelectSingleNode("MainReport/TableLinks");
                                 // An empty MainReport/TableLinks node falls back to links
@@ -1796,7 +1796,7 @@ namespace ZENVIVIK
                         TablesinReport.Add(Key, KeyValue);
                     }
                     catch (Exception ex)
-                    { continue; }
+                    { KeyValue = null; continue; }
 
 
                     Key = null;
@@ -1922,7 +1922,7 @@ namespace ZENVIVIK
                         TablesinReport.Add(Key, KeyValue);
                     }
                     catch (Exception ex)
-                    { continue; }
+                    { KeyValue = null; continue; }
                     Key = null;
                     KeyValue = null;
 

@@ -171,6 +171,16 @@ public class RepointingTests
             // A subreport that the configuration does not name gets rebuilt links.
             Assert.Equal(new[] { "Orders.Internal_ID>Customer.Internal_ID LeftOuterJoin" }, Links(Sub(run.Doc, "Totals")));
         }
+
+        // A configuration with no main-report links leaves the main report its rebuilt ones.
+        using (Run run = new Run("sales.rpt"))
+        {
+            SRS_Setup_ODBC_DataSource odbc = run.Odbc(Connection.Value);
+            odbc.xnTableLinks = Xml("<TableJoins><SubReports /></TableJoins>");
+            odbc.SetupReportODBCDataSource();
+
+            Assert.Equal(new[] { "Orders.Customer_Id>Customer.Customer_Id OuterJoin" }, Links(Main(run.Doc)));
+        }
     }
 
     [Fact]
@@ -181,6 +191,8 @@ public class RepointingTests
         {
             SRS_Setup_ODBC_DataSource odbc = run.Odbc(Connection.Value);
             odbc.WriteTraceTimes = true;
+            // Links configured for no table: every link is rebuilt.
+            odbc.xnTableLinks = Xml("<TableJoins />");
             TextWriterTraceListener listener = new TextWriterTraceListener(trace);
             Trace.Listeners.Add(listener);
             try
