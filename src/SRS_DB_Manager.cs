@@ -391,7 +391,7 @@ namespace ZENVIVIK
         
         }
 
-        private static void CleanUpThread(string ConnectionString, string OpeatorCode)
+        private static void CleanUpThread(string ConnectionString, string OperatorCode)
         {
             try
             {
@@ -399,7 +399,7 @@ namespace ZENVIVIK
                 {
                     SQLConnection.Open();
 
-                    using (SqlCommand SqlCmd = new SqlCommand(string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(OpeatorCode)), SQLConnection))
+                    using (SqlCommand SqlCmd = new SqlCommand(string.Format(Properties.Resources.ListReportLogByExpired, EscapeSqlLiteral(OperatorCode)), SQLConnection))
                     {
                         using (SqlDataReader SqlDB = SqlCmd.ExecuteReader())
                         {

@@ -95,7 +95,7 @@ namespace ZENVIVIK
 
             try
             {
-                StringBuilder senStmt = new StringBuilder();
+                StringBuilder linksXml = new StringBuilder();
 
 
                 // Without links, the MainReport element is left out entirely.
@@ -104,57 +104,57 @@ namespace ZENVIVIK
                     // The alias file is named after the report title and is reloaded for each
                     // report, so aliases never carry over between reports.
                     LoadNewTableAliasList(ReportDirectory + RCD.SummaryInfo.Title + ".txt");
-                    senStmt.Append(@"<MainReport>");
-                    senStmt.Append(@"<TableLinks>");
+                    linksXml.Append(@"<MainReport>");
+                    linksXml.Append(@"<TableLinks>");
 
                     foreach (TableLink _tb_link in RCD.Database.TableLinks)
                     {
 
-                        senStmt.Append(@"<TableLink>");
+                        linksXml.Append(@"<TableLink>");
 
 
 
                         #region All Related Fields
-                        senStmt.Append(@"<TargetTableAlias>" + GetCorrectTableAlias(_tb_link.TargetTableAlias) + @"</TargetTableAlias>");
+                        linksXml.Append(@"<TargetTableAlias>" + GetCorrectTableAlias(_tb_link.TargetTableAlias) + @"</TargetTableAlias>");
 
                         
 
 
                         
-                        senStmt.Append(@"<TargetFields>");
+                        linksXml.Append(@"<TargetFields>");
 
                         foreach (string _targetFields in _tb_link.TargetFieldNames)
                         {
-                            senStmt.Append(@"<TargetField>" + _targetFields + @"</TargetField>");
+                            linksXml.Append(@"<TargetField>" + _targetFields + @"</TargetField>");
                         }
 
-                        senStmt.Append(@"</TargetFields>");
+                        linksXml.Append(@"</TargetFields>");
 
-                        senStmt.Append(@"<SourceTableAlias>" + GetCorrectTableAlias(_tb_link.SourceTableAlias) + @"</SourceTableAlias>");
+                        linksXml.Append(@"<SourceTableAlias>" + GetCorrectTableAlias(_tb_link.SourceTableAlias) + @"</SourceTableAlias>");
 
                         
-                        senStmt.Append(@"<SourceFields>");
+                        linksXml.Append(@"<SourceFields>");
 
                         foreach (string _sourceFields in _tb_link.SourceFieldNames)
                         {
-                            senStmt.Append(@"<SourceField>" + _sourceFields + @"</SourceField>");
+                            linksXml.Append(@"<SourceField>" + _sourceFields + @"</SourceField>");
                         }
 
-                        senStmt.Append(@"</SourceFields>");
+                        linksXml.Append(@"</SourceFields>");
 
-                        senStmt.Append(@"<JoinType>" + _tb_link.JoinType.ToString() + @"</JoinType>");
+                        linksXml.Append(@"<JoinType>" + _tb_link.JoinType.ToString() + @"</JoinType>");
                        
                         #endregion
 
-                        senStmt.Append(@"</TableLink>");
+                        linksXml.Append(@"</TableLink>");
                     }
 
-                    senStmt.Append(@"</TableLinks>");
-                    senStmt.Append(@"</MainReport>");
+                    linksXml.Append(@"</TableLinks>");
+                    linksXml.Append(@"</MainReport>");
                 }
 
 
-                return senStmt.ToString();
+                return linksXml.ToString();
             }
             catch (Exception ex)
             {
@@ -171,11 +171,11 @@ namespace ZENVIVIK
 
             try
             {
-                StringBuilder senStmt = new StringBuilder();
+                StringBuilder linksXml = new StringBuilder();
 
                 //Sub Reports Starts!
 
-                senStmt.Append(@"<SubReports>");
+                linksXml.Append(@"<SubReports>");
 
                 for (int i = 0; i < _ReportDocument.Subreports.Count; i++)
                 {
@@ -187,53 +187,53 @@ namespace ZENVIVIK
                     LoadNewTableAliasList(ReportDirectory + _ReportDocument.Subreports[i].Name + ".txt");
 
 
-                    senStmt.Append(@"<SubReport Name='" + _ReportDocument.Subreports[i].Name + @"'>");
-                    senStmt.Append(@"<TableLinks>");
+                    linksXml.Append(@"<SubReport Name='" + _ReportDocument.Subreports[i].Name + @"'>");
+                    linksXml.Append(@"<TableLinks>");
 
                     foreach (TableLink _tb_link in rptClientDoc.DataDefController.Database.TableLinks)
                     {
 
-                        senStmt.Append(@"<TableLink>");
+                        linksXml.Append(@"<TableLink>");
 
 
 
                         #region All Related Fields
-                        senStmt.Append(@"<TargetTableAlias>" + GetCorrectTableAlias(_tb_link.TargetTableAlias) + @"</TargetTableAlias>");
+                        linksXml.Append(@"<TargetTableAlias>" + GetCorrectTableAlias(_tb_link.TargetTableAlias) + @"</TargetTableAlias>");
 
 
-                        senStmt.Append(@"<TargetFields>");
+                        linksXml.Append(@"<TargetFields>");
 
                         foreach (string _targetFields in _tb_link.TargetFieldNames)
                         {
-                            senStmt.Append(@"<TargetField>" + _targetFields + @"</TargetField>");
+                            linksXml.Append(@"<TargetField>" + _targetFields + @"</TargetField>");
                         }
 
-                        senStmt.Append(@"</TargetFields>");
+                        linksXml.Append(@"</TargetFields>");
 
-                        senStmt.Append(@"<SourceTableAlias>" + GetCorrectTableAlias(_tb_link.SourceTableAlias) + @"</SourceTableAlias>");
-                        senStmt.Append(@"<SourceFields>");
+                        linksXml.Append(@"<SourceTableAlias>" + GetCorrectTableAlias(_tb_link.SourceTableAlias) + @"</SourceTableAlias>");
+                        linksXml.Append(@"<SourceFields>");
 
                         foreach (string _sourceFields in _tb_link.SourceFieldNames)
                         {
-                            senStmt.Append(@"<SourceField>" + _sourceFields + @"</SourceField>");
+                            linksXml.Append(@"<SourceField>" + _sourceFields + @"</SourceField>");
                         }
 
-                        senStmt.Append(@"</SourceFields>");
+                        linksXml.Append(@"</SourceFields>");
 
-                        senStmt.Append(@"<JoinType>" + _tb_link.JoinType.ToString() + @"</JoinType>");
+                        linksXml.Append(@"<JoinType>" + _tb_link.JoinType.ToString() + @"</JoinType>");
 
                         #endregion
 
-                        senStmt.Append(@"</TableLink>");
+                        linksXml.Append(@"</TableLink>");
                     }
 
-                    senStmt.Append(@"</TableLinks>");
-                    senStmt.Append(@"</SubReport>");
+                    linksXml.Append(@"</TableLinks>");
+                    linksXml.Append(@"</SubReport>");
                 }
 
 
-                senStmt.Append(@"</SubReports>");
-                return senStmt.ToString();
+                linksXml.Append(@"</SubReports>");
+                return linksXml.ToString();
             }
             catch (Exception ex)
             {

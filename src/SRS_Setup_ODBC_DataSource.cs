@@ -509,8 +509,8 @@ namespace ZENVIVIK
 
                 foreach (string Alias in TableAliasesGreater120)
                 {
-                    CrystalDecisions.ReportAppServer.DataDefModel.Table YourTable = crDatabase.Tables.FindTableByAlias(Alias);
-                    if (YourTable != null)
+                    CrystalDecisions.ReportAppServer.DataDefModel.Table LongAliasTable = crDatabase.Tables.FindTableByAlias(Alias);
+                    if (LongAliasTable != null)
                     {
                         // A GUID string is 36 characters. Taking 30 characters from index 1 keeps
                         // four dashes, at positions 8, 13, 18 and 23, and removing them leaves a
@@ -524,7 +524,7 @@ namespace ZENVIVIK
 
                         AliasForTableLinks.Add(Alias, Key);
 
-                        RCD.DatabaseController.ModifyTableAlias(YourTable, Key);
+                        RCD.DatabaseController.ModifyTableAlias(LongAliasTable, Key);
                     }
                 }
 
@@ -729,8 +729,8 @@ namespace ZENVIVIK
 
                         foreach (string Alias in TableAliasesGreater120)
                         {
-                            CrystalDecisions.ReportAppServer.DataDefModel.Table YourTable = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subreportCount].Name).Tables.FindTableByAlias(Alias);
-                            if (YourTable != null)
+                            CrystalDecisions.ReportAppServer.DataDefModel.Table LongAliasTable = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subreportCount].Name).Tables.FindTableByAlias(Alias);
+                            if (LongAliasTable != null)
                             {
 
                                 // Subreport keys add the table-name part from its last "_" plus a
@@ -739,14 +739,14 @@ namespace ZENVIVIK
                                 // relies on that closing "_" to use such an alias whole as its
                                 // lookup key.
                                 String Key = Guid.NewGuid().ToString().Substring(1, 30).Replace("-", "") +
-                                             YourTable.Name.Substring(YourTable.Name.LastIndexOf("_")) + "_";
+                                             LongAliasTable.Name.Substring(LongAliasTable.Name.LastIndexOf("_")) + "_";
                                 // A duplicate alias only logs an error here. The main report and
                                 // the documents variant let that exception propagate instead.
                                 try
                                 {
                                     NewTableAliases.Add(Key, Alias);
                                     AliasForTableLinks.Add(Alias, Key);
-                                    SRCD.DatabaseController.ModifyTableAlias(YourTable, Key);
+                                    SRCD.DatabaseController.ModifyTableAlias(LongAliasTable, Key);
                                 }
                                 catch (Exception exc)
                                 {
@@ -1011,14 +1011,14 @@ namespace ZENVIVIK
 
                         foreach(string Alias in TableAliasesGreater120)
                         {
-                            CrystalDecisions.ReportAppServer.DataDefModel.Table YourTable = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subreportCount].Name).Tables.FindTableByAlias(Alias);
-                            if (YourTable != null)
+                            CrystalDecisions.ReportAppServer.DataDefModel.Table LongAliasTable = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subreportCount].Name).Tables.FindTableByAlias(Alias);
+                            if (LongAliasTable != null)
                             {
                                 string Key = Guid.NewGuid().ToString().Substring(1, 30).Replace("-", "") +
-                                             YourTable.Name.Substring(YourTable.Name.LastIndexOf("_")) + "_";
+                                             LongAliasTable.Name.Substring(LongAliasTable.Name.LastIndexOf("_")) + "_";
                                 NewTableAliases.Add(Key, Alias);
                                 AliasForTableLinks.Add(Alias, Key);
-                                SRCD.DatabaseController.ModifyTableAlias(YourTable, Key);
+                                SRCD.DatabaseController.ModifyTableAlias(LongAliasTable, Key);
                             }
                         }
 
@@ -1252,14 +1252,14 @@ namespace ZENVIVIK
 
                 foreach (string Alias in TableAliasesGreater120)
                 {
-                    CrystalDecisions.ReportAppServer.DataDefModel.Table YourTable = crDatabase.Tables.FindTableByAlias(Alias);
-                    if (YourTable != null)
+                    CrystalDecisions.ReportAppServer.DataDefModel.Table LongAliasTable = crDatabase.Tables.FindTableByAlias(Alias);
+                    if (LongAliasTable != null)
                     {
 
                         string Key = Guid.NewGuid().ToString().Substring(1, 30).Replace("-", "");
                         NewTableAliases.Add(Key, Alias);
                         AliasForTableLinks.Add(Alias, Key);
-                        RCD.DatabaseController.ModifyTableAlias(YourTable, Key);
+                        RCD.DatabaseController.ModifyTableAlias(LongAliasTable, Key);
                     }
                 }
 
@@ -1498,14 +1498,14 @@ namespace ZENVIVIK
                     {
                         foreach (string Alias in TableAliasesGreater120)
                         {
-                            CrystalDecisions.ReportAppServer.DataDefModel.Table YourTable = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subreportCount].Name).Tables.FindTableByAlias(Alias);
-                            if (YourTable != null)
+                            CrystalDecisions.ReportAppServer.DataDefModel.Table LongAliasTable = _ReportDocument.ReportClientDocument.SubreportController.GetSubreportDatabase(_ReportDocument.Subreports[subreportCount].Name).Tables.FindTableByAlias(Alias);
+                            if (LongAliasTable != null)
                             {
                                 string Key = Guid.NewGuid().ToString().Substring(1, 30).Replace("-", "") +
-                                            YourTable.Name.Substring(YourTable.Name.LastIndexOf("_")) + "_";
+                                            LongAliasTable.Name.Substring(LongAliasTable.Name.LastIndexOf("_")) + "_";
                                 NewTableAliases.Add(Key, Alias);
                                 AliasForTableLinks.Add(Alias, Key);
-                                SRCD.DatabaseController.ModifyTableAlias(YourTable, Key);
+                                SRCD.DatabaseController.ModifyTableAlias(LongAliasTable, Key);
                             }
                         }
 
@@ -1566,7 +1566,7 @@ namespace ZENVIVIK
         /// that key. A table that still has no match makes the Split below throw, and the caller
         /// skips the link.
         /// </summary>
-        private void GetSrcNTrgFieldsFromLookUpTabelSubreport(TableLink TblLink
+        private void GetSrcNTrgFieldsFromLookUpTableSubreport(TableLink TblLink
            , TableLink NewTableLink,
            Dictionary<string, string> TablesInReport)
         {
@@ -1691,7 +1691,7 @@ namespace ZENVIVIK
         /// join is always an outer join. A source or target table missing from TablesInReport makes
         /// the Split throw.
         /// </summary>
-        private void GetSrcNTrgFieldsFromLookUpTabel(TableLink TblLink
+        private void GetSrcNTrgFieldsFromLookUpTable(TableLink TblLink
             , TableLink NewTableLink,
             Dictionary<string, string> TablesInReport)
         {
@@ -1811,7 +1811,7 @@ namespace ZENVIVIK
                     {
                         // One TableLink object is reused for every link. AddTableLink is given the
                         // current state of that object each time.
-                        GetSrcNTrgFieldsFromLookUpTabel(tbllink, crTableLink, TablesinReport);
+                        GetSrcNTrgFieldsFromLookUpTable(tbllink, crTableLink, TablesinReport);
                         crTableLink.TargetTableAlias = tbllink.TargetTableAlias.Replace("/", "_");
                         crTableLink.SourceTableAlias = tbllink.SourceTableAlias.Replace("/", "_");
 
@@ -1936,7 +1936,7 @@ namespace ZENVIVIK
                         TableLink crTableLink = new TableLinkClass();
                         try
                         {
-                            GetSrcNTrgFieldsFromLookUpTabelSubreport(tbllink, crTableLink, TablesinReport);
+                            GetSrcNTrgFieldsFromLookUpTableSubreport(tbllink, crTableLink, TablesinReport);
                         }
                         catch (Exception Exc)
                         {

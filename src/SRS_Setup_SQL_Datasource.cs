@@ -400,7 +400,7 @@ namespace ZENVIVIK
             try
             {
                 Table crTableNew = new TableClass();
-                ConnectionInfo defCoinfo = new ConnectionInfoClass();
+                ConnectionInfo newConnectionInfo = new ConnectionInfoClass();
 
                 crTableNew.ConnectionInfo.UserName = User;
                 crTableNew.ConnectionInfo.Password = Password;
@@ -445,11 +445,11 @@ namespace ZENVIVIK
                     propertyBag1.Add("QE_ServerDescription", Server);
                     propertyBag1.Add("SSO Enabled", false);
                     connAttr.set_Item("QE_LogonProperties", propertyBag);
-                    defCoinfo.Attributes = propertyBag1;
-                    defCoinfo.UserName = User;
-                    defCoinfo.Password = Password;
-                    defCoinfo.Kind = CrConnectionInfoKindEnum.crConnectionInfoKindCRQE;
-                    crTableNew.ConnectionInfo = defCoinfo;
+                    newConnectionInfo.Attributes = propertyBag1;
+                    newConnectionInfo.UserName = User;
+                    newConnectionInfo.Password = Password;
+                    newConnectionInfo.Kind = CrConnectionInfoKindEnum.crConnectionInfoKindCRQE;
+                    crTableNew.ConnectionInfo = newConnectionInfo;
                 }
 
                 // QualifiedName uses only the last segment. Example: DB "Rpt" and name
@@ -496,7 +496,7 @@ namespace ZENVIVIK
         /// <param name="TblLink">Old table definition from the XML report</param>
         /// <param name="NewTableLink">New SQL table definition</param>
         /// <param name="TablesInReport">List of all the table in XML datasource.</param>
-        private void GetSrcNTrgFieldsFromLookUpTabelSubreport(TableLink TblLink, TableLink NewTableLink, Dictionary<String, String> TablesInReport)
+        private void GetSrcNTrgFieldsFromLookUpTableSubreport(TableLink TblLink, TableLink NewTableLink, Dictionary<String, String> TablesInReport)
         {
             // Picks the join field for a subreport link. It first checks whether the target table
             // has "<Source>_Id", then whether the source has "<Target>_Id", and otherwise falls
@@ -585,7 +585,7 @@ namespace ZENVIVIK
         /// <param name="TblLink">Old table definition from the XML report</param>
         /// <param name="NewTableLink">New SQL table definition</param>
         /// <param name="TablesInReport">List of all the table in XML datasource.</param>
-        private void GetSrcNTrgFieldsFromLookUpTabel(TableLink TblLink, TableLink NewTableLink, Dictionary<String, String> TablesInReport)
+        private void GetSrcNTrgFieldsFromLookUpTable(TableLink TblLink, TableLink NewTableLink, Dictionary<String, String> TablesInReport)
         {
             // Main report version of the lookup. It checks the source for "<Target>_Id" first and
             // then the target for "<Source>_Id", which is the reverse of the subreport order. When
@@ -710,7 +710,7 @@ namespace ZENVIVIK
                     try
                     {
                         TableLink NewTableLink = new TableLinkClass();
-                        GetSrcNTrgFieldsFromLookUpTabel(CurrTableLink, NewTableLink, TablesInReport);
+                        GetSrcNTrgFieldsFromLookUpTable(CurrTableLink, NewTableLink, TablesInReport);
                     
                         // New links use the old aliases with '/' changed to '_'. Example:
                         // "xml/abc_Orders" becomes "xml_abc_Orders", which matches the alias set
@@ -883,7 +883,7 @@ namespace ZENVIVIK
             try
             {
                 //Variable Declaration Section
-                ConnectionInfo defCoinfo = new ConnectionInfoClass();
+                ConnectionInfo newConnectionInfo = new ConnectionInfoClass();
                 Table crNewTable = null;
 
                 // Setup all the subreport datasource.
@@ -939,11 +939,11 @@ namespace ZENVIVIK
                             connAttr.Add("QE_LogonProperties", propertyBag);
                             connAttr.Add("QE_ServerDescription", strServerName);
                             connAttr.Add("SSO Enabled", false);
-                            defCoinfo.Attributes = connAttr;
-                            defCoinfo.UserName = strUserName;
-                            defCoinfo.Password = strPassword;
-                            defCoinfo.Kind = CrConnectionInfoKindEnum.crConnectionInfoKindCRQE;
-                            crNewTable.ConnectionInfo = defCoinfo;
+                            newConnectionInfo.Attributes = connAttr;
+                            newConnectionInfo.UserName = strUserName;
+                            newConnectionInfo.Password = strPassword;
+                            newConnectionInfo.Kind = CrConnectionInfoKindEnum.crConnectionInfoKindCRQE;
+                            crNewTable.ConnectionInfo = newConnectionInfo;
                             crNewTable = SRS_GetNewTable(tbl, strServerName, strDatabaseName, strUserName, strPassword, UseIntegratedSecurity);
                             // Moves the table through the main document's SubreportController,
                             // naming the subreport, instead of through subCliDoc.
@@ -1015,7 +1015,7 @@ namespace ZENVIVIK
                             TableLink NewTableLink = new TableLinkClass();
                             // Uses the subreport lookup order, which checks the target table
                             // first.
-                            GetSrcNTrgFieldsFromLookUpTabelSubreport(CurrTableLink, NewTableLink, TablesInReport);
+                            GetSrcNTrgFieldsFromLookUpTableSubreport(CurrTableLink, NewTableLink, TablesInReport);
 
                             NewTableLink.TargetTableAlias = CurrTableLink.TargetTableAlias.Replace("/", "_");
                             NewTableLink.SourceTableAlias = CurrTableLink.SourceTableAlias.Replace("/", "_");

@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Soap = CrystalDecisions.ReportAppServer.ClientDoc;
+using ClientDoc = CrystalDecisions.ReportAppServer.ClientDoc;
 using RDC = CrystalDecisions.ReportAppServer.ReportDefModel;
 using SectionAreaKind = CrystalDecisions.ReportAppServer.ReportDefModel.CrSectionAreaKindEnum;
 using ObjectKind = CrystalDecisions.ReportAppServer.ReportDefModel.CrReportObjectKindEnum;
@@ -13,7 +13,7 @@ namespace ZENVIVIK
     {
         private Boolean ContainsSubReport(RDC.Section section)
         {
-            Boolean flag = false;
+            Boolean hasSubReport = false;
             try
             {
 
@@ -24,13 +24,13 @@ namespace ZENVIVIK
                     // InvalidCastException to the caller instead of giving false.
                     if (((CrystalDecisions.ReportAppServer.ReportDefModel.ISCRReportObject)(obj)).Kind == ObjectKind.crReportObjectKindSubreport)
                     {
-                        flag = true;
+                        hasSubReport = true;
 
                     }
                 }
 
                 // False when the section holds no report objects or none is a subreport.
-                return flag;
+                return hasSubReport;
             }
             catch (Exception e1)
             {

@@ -337,14 +337,14 @@ namespace ZENVIVIK
                 _rsTextObject2.Format.HorizontalAlignment = _TextObject.Format.HorizontalAlignment;
                 // The original report-definition format is held before Modify, because its
                 // alignment is mapped onto the engine object after the replacement.
-                ObjectFormat _roo = _rasTextObject.Format;
+                ObjectFormat _rasObjectFormat = _rasTextObject.Format;
                 // Modify swaps the rebuilt clone in for the original object in the report
                 // definition.
                 RCD.ReportDefController.ReportObjectController.Modify(_TextObject, _rsTextObject2);
 
                 // Converts the held alignment to the engine enum. Unlisted values leave the engine
                 // alignment unchanged.
-                switch (_roo.HorizontalAlignment)
+                switch (_rasObjectFormat.HorizontalAlignment)
                 {
                     case CrystalDecisions.ReportAppServer.ReportDefModel.CrAlignmentEnum.crAlignmentRight:
                         _rsTextObject.ObjectFormat.HorizontalAlignment = CrystalDecisions.Shared.Alignment.RightAlign;
@@ -404,7 +404,7 @@ namespace ZENVIVIK
             {
                 if (_ReportDocument.Subreports.Count > 0)
                 {
-                    ReportObjectController _rac = null;
+                    ReportObjectController _roc = null;
 
                     for (int i = 0; i < _ReportDocument.Subreports.Count; i++)
                     {
@@ -412,9 +412,9 @@ namespace ZENVIVIK
                         // Each subreport has its own object controller, obtained by the
                         // subreport's name. That controller is passed on so that changes land in
                         // the subreport and not in the main report.
-                        _rac = (ReportObjectController)RCD.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name)
+                        _roc = (ReportObjectController)RCD.SubreportController.GetSubreport(_ReportDocument.Subreports[i].Name)
                             .ReportDefController.ReportObjectController;
-                        foreach (ReportObject _rasReportObject in _rac.GetAllReportObjects())
+                        foreach (ReportObject _rasReportObject in _roc.GetAllReportObjects())
                         {
                             // Conditional formulas are handled for every object, before its kind
                             // is checked. Kinds other than field, text and chart get only this
@@ -426,18 +426,18 @@ namespace ZENVIVIK
                             switch (_rasReportObject.Kind)
                             {
                                 case CrReportObjectKindEnum.crReportObjectKindFieldObject:
-                                    SetupSubReportFieldObject(_rasReportObject, _ReportDocument.Subreports[i].Name,_rac);
+                                    SetupSubReportFieldObject(_rasReportObject, _ReportDocument.Subreports[i].Name,_roc);
                                     break;
 
                                 case CrReportObjectKindEnum.crReportObjectKindTextObject:
-                                    SetupSubReportTextObject(_rasReportObject, _ReportDocument.Subreports[i].Name,_rac);
+                                    SetupSubReportTextObject(_rasReportObject, _ReportDocument.Subreports[i].Name,_roc);
                                     break;
                                 case CrReportObjectKindEnum.crReportObjectKindChartObject:
-                                    TranslateSubreportChartTitle(_rasReportObject,_rac);
+                                    TranslateSubreportChartTitle(_rasReportObject,_roc);
                                     break;
                             }
                         }
-                        _rac = null;
+                        _roc = null;
                     }
                 }
             }

@@ -20,7 +20,7 @@ namespace ZENVIVIK
         {
             try
             {
-                String[] covX = null;
+                String[] FormulaName = null;
                 string transText;
                 ParagraphTextElement rasParagraphTextElement2 = null;
                 TextObject rasTextObject2 = new TextObjectClass();
@@ -37,8 +37,8 @@ namespace ZENVIVIK
                 {
                     // Strips the first and last character of the data source name and splits on
                     // '.', so a name shaped like "{Root/SystemInformation.UserName}" yields
-                    // "UserName" as covX[1]. A name without a '.' makes covX[1] throw.
-                    covX = rasFieldObject.DataSourceName.Substring(1, rasFieldObject.DataSourceName.Length - 2).Split('.');
+                    // "UserName" as FormulaName[1]. A name without a '.' makes FormulaName[1] throw.
+                    FormulaName = rasFieldObject.DataSourceName.Substring(1, rasFieldObject.DataSourceName.Length - 2).Split('.');
 
                     CrystalDecisions.CrystalReports.Engine.FieldObject currentSubRptFieldObj = (CrystalDecisions.CrystalReports.Engine.FieldObject)_ReportDocument.Subreports[subRptName].ReportDefinition.ReportObjects[rasFieldObject.Name];
                     // Font and colour are read before the field is removed, because the engine
@@ -53,7 +53,7 @@ namespace ZENVIVIK
                     rasParagraphTextElement2 = new ParagraphTextElementClass();
                     // A key missing from SystemInformation leaves transText null, so the new text
                     // element gets null text.
-                    SystemInformation.TryGetValue(covX[1], out transText);
+                    SystemInformation.TryGetValue(FormulaName[1], out transText);
                     rasParagraphTextElement2.Text = transText;
 
                     rasParagraph2 = new ParagraphClass();
@@ -136,8 +136,8 @@ namespace ZENVIVIK
                 System.Drawing.Font crSubRptFont = null;
                 System.Drawing.Color crSubRptColor;
 
-                string[] covX = null;
-                string[] covQ = null;
+                string[] FormulaName = null;
+                string[] FormulaName2 = null;
 
                 TextObject rasTextObject = null;
                 TextObject boTextObject = null;
@@ -215,14 +215,14 @@ namespace ZENVIVIK
                                     // Same "{Root/Section.Key}" parsing as for fields: the key is
                                     // the part after the first '.'. A missing key appends nothing,
                                     // since concatenating null adds no text.
-                                    covX = rasParaElmFld.DataSource.Substring(1, rasParaElmFld.DataSource.Length - 2).Split('.');
-                                    SystemInformation.TryGetValue(covX[1], out systemValue);
+                                    FormulaName = rasParaElmFld.DataSource.Substring(1, rasParaElmFld.DataSource.Length - 2).Split('.');
+                                    SystemInformation.TryGetValue(FormulaName[1], out systemValue);
                                     textValue += systemValue;
                                 }
                                 else if (rasParaElmFld.DataSource.ToString().Contains("QueryOptions"))
                                 {
-                                    covQ = rasParaElmFld.DataSource.Substring(1, rasParaElmFld.DataSource.Length - 2).Split('.');
-                                    QueryOptions.TryGetValue(covQ[1], out systemValue);
+                                    FormulaName2 = rasParaElmFld.DataSource.Substring(1, rasParaElmFld.DataSource.Length - 2).Split('.');
+                                    QueryOptions.TryGetValue(FormulaName2[1], out systemValue);
                                     textValue += systemValue;
                                 }
                                 else

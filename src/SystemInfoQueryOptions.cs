@@ -313,7 +313,7 @@ namespace ZENVIVIK
                 }
 
                 // Translation runs after formula, subreport and theme setup.
-                ApplyTranslation12(_ReportDocument);
+                ApplyTranslation(_ReportDocument);
 
                 // 1 sets Letter and 2 sets A4. Any other value leaves the report's own paper size.
                 switch (this.PaperSize)
@@ -409,7 +409,7 @@ namespace ZENVIVIK
         /// TranslatedText (SetupSectionFormulasSystemInfo). That pass works on the client document
         /// of the report being set up, which is the report given here.
         /// </summary>
-        private void ApplyTranslation12(ReportDocument reportDocument)
+        private void ApplyTranslation(ReportDocument reportDocument)
         {
             SetupSectionFormulasSystemInfo();
         }
