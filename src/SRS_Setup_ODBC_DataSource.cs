@@ -2004,12 +2004,7 @@ namespace ZENVIVIK
                         {
                             TableLink crTableLink = new TableLinkClass();
 
-                            string YourString = "";
-                            if (xnTableLink.SelectSingleNode("TargetTableAlias") != null)
-                            {
-                                YourString = xnTableLink.SelectSingleNode("TargetTableAlias").InnerText;
-                            }
-                            else
+                            if (xnTableLink.SelectSingleNode("TargetTableAlias") == null)
                             {
                                 continue;
                             }

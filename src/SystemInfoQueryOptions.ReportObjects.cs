@@ -184,7 +184,7 @@ namespace ZENVIVIK
                 string _Field = "";
                 string textElementWithFieldValue = "";
                 CrystalDecisions.CrystalReports.Engine.TextObject _rsTextObject = (CrystalDecisions.CrystalReports.Engine.TextObject)_ReportDocument.ReportDefinition.ReportObjects
-                    [((ISCRReportObject)_rasReportObject).Name];
+                    [_rasReportObject.Name];
                 string UserInput = "";
                 bool addSpace = false;
                 bool reverseSpace = false;

@@ -313,18 +313,18 @@ namespace ZENVIVIK
                     _ReportDocument.Refresh();
                 }
                 catch (Exception) { }
-                ((CrystalDecisions.CrystalReports.Engine.EngineObjectBase)((CrystalDecisions.CrystalReports.Engine.ReportObject)crSubRptTextObject).ObjectFormat).Dispose();
+                crSubRptTextObject.ObjectFormat.Dispose();
 
                 // Reapplies what was saved at the start, because the engine view loses these
                 // settings after Modify.
                 crSubRptTextObject.ApplyFont(crSubRptFont);
                 crSubRptTextObject.Color = crSubRptColor;
-                ((CrystalDecisions.CrystalReports.Engine.ReportObject)crSubRptTextObject).ObjectFormat.HorizontalAlignment = crOrgReportObject.HorizontalAlignment;
-                ((CrystalDecisions.CrystalReports.Engine.ReportObject)crSubRptTextObject).ObjectFormat.EnableSuppress = crOrgReportObject.EnableSuppress;
-                ((CrystalDecisions.CrystalReports.Engine.ReportObject)crSubRptTextObject).ObjectFormat.EnableKeepTogether = crOrgReportObject.EnableKeepTogether;
-                ((CrystalDecisions.CrystalReports.Engine.ReportObject)crSubRptTextObject).ObjectFormat.EnableCloseAtPageBreak = crOrgReportObject.EnableCloseAtPageBreak;
-                ((CrystalDecisions.CrystalReports.Engine.ReportObject)crSubRptTextObject).ObjectFormat.EnableCanGrow = crOrgReportObject.EnableCanGrow;
-                ((CrystalDecisions.CrystalReports.Engine.ReportObject)crSubRptTextObject).ObjectFormat.CssClass = crOrgReportObject.CssClass;
+                crSubRptTextObject.ObjectFormat.HorizontalAlignment = crOrgReportObject.HorizontalAlignment;
+                crSubRptTextObject.ObjectFormat.EnableSuppress = crOrgReportObject.EnableSuppress;
+                crSubRptTextObject.ObjectFormat.EnableKeepTogether = crOrgReportObject.EnableKeepTogether;
+                crSubRptTextObject.ObjectFormat.EnableCloseAtPageBreak = crOrgReportObject.EnableCloseAtPageBreak;
+                crSubRptTextObject.ObjectFormat.EnableCanGrow = crOrgReportObject.EnableCanGrow;
+                crSubRptTextObject.ObjectFormat.CssClass = crOrgReportObject.CssClass;
             }
             catch (Exception exp)
             {
