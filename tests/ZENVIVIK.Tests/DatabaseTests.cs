@@ -11,7 +11,7 @@ using Xunit;
 using ZENVIVIK;
 using Db = SqlServerStandIn;
 
-// J1-J7: the report database, its log and the report tables, against the SQL Server stand-in.
+// The report database, its log and the report tables, against the SQL Server stand-in.
 public class DatabaseTests
 {
     private static readonly string Today = DateTime.Now.ToString("yyyyMMdd");
@@ -50,7 +50,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void J1_CheckIfTheDBExist_CreatesTheReportDatabaseOnceWithTheLogTableAndTheHostCollation()
+    public void CheckIfTheDBExist_CreatesTheReportDatabaseOnceWithTheLogTableAndTheHostCollation()
     {
         string host = Db.CreateHostDatabase("Latin1_General_CS_AS");
         Db.Execute(host, "CREATE TABLE [dbo].[SRSReportLog] ([Operator] nvarchar(20) NULL)");
@@ -70,7 +70,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void J1_CheckIfTheDBExist_RefusesABadCollationAndANameReadBackDifferently()
+    public void CheckIfTheDBExist_RefusesABadCollationAndANameReadBackDifferently()
     {
         string host = Db.CreateHostDatabase("SQL_Latin1_General_CP1_CI_AS");
         string refused = Db.NewName("Refused");
@@ -89,7 +89,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void J2_CheckIfTableexist_LooksTheWholeNameUp()
+    public void CheckIfTableexist_LooksTheWholeNameUp()
     {
         string reports = NewReportDatabase(out string connection);
         CreateTables(reports, "Sales.2024");
@@ -99,7 +99,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void J3_DropReportTables_DropsOnlyThatGuidsTablesAndLogRow()
+    public void DropReportTables_DropsOnlyThatGuidsTablesAndLogRow()
     {
         string reports = NewReportDatabase(out string connection);
         string g1 = Guid.NewGuid().ToString(), g2 = Guid.NewGuid().ToString();
@@ -115,7 +115,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void J4_CleanUpTables_DropsTheOperatorsExpiredRunsOnly()
+    public void CleanUpTables_DropsTheOperatorsExpiredRunsOnly()
     {
         string reports = NewReportDatabase(out string connection);
         string expired = "b" + Guid.NewGuid(), today = "c" + Guid.NewGuid(),
@@ -139,7 +139,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void J5_LoggingConstructor_LogsOperatorGuidDateAndDebugFlag()
+    public void LoggingConstructor_LogsOperatorGuidDateAndDebugFlag()
     {
         string reports = NewReportDatabase(out string connection);
         ReportDocument doc = new ReportDocument();
@@ -165,7 +165,7 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void J6_J7_CreateSQLTablesFromXSD_ThenPeformSQLBulkCopy_LoadTheXmlTables()
+    public void CreateSQLTablesFromXSD_ThenPeformSQLBulkCopy_LoadTheXmlTables()
     {
         string reports = NewReportDatabase(out string connection);
         string guid = Guid.NewGuid().ToString();

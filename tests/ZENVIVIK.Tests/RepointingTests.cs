@@ -15,8 +15,9 @@ using ZENVIVIK;
 using Db = SqlServerStandIn;
 using Table = CrystalDecisions.ReportAppServer.DataDefModel.Table;
 
-// J9-J14: sales.rpt (root table, *_Id fields, subreports Lines and Totals, one alias over 120
-// characters) repointed from its XML data to the SQL tables that J5-J7 make first, as the host does.
+// sales.rpt (root table, *_Id fields, subreports Lines and Totals, one alias over 120 characters)
+// repointed from its XML data to the SQL tables that SRS_SQL_Utilities makes and loads first,
+// as the host does.
 public class RepointingTests
 {
     private const string LongAlias = "NotesThatTheCustomerServiceDeskWroteDownAboutThisOrderLineWhenTheCustomerCalledBackAfterTheGoodsHadBeenDeliveredToTheirWarehouse";
@@ -114,7 +115,7 @@ public class RepointingTests
     }
 
     [Fact]
-    public void J9_SetupReportODBCDataSource_ShortThenLongConstructor()
+    public void SetupReportODBCDataSource_ShortThenLongConstructor()
     {
         using (Run run = new Run("sales.rpt"))
         {
@@ -154,7 +155,7 @@ public class RepointingTests
     }
 
     [Fact]
-    public void J9_ConfiguredLinksReplaceTheRebuiltOnes()
+    public void SetupReportODBCDataSource_ConfiguredLinksReplaceTheRebuiltOnes()
     {
         using (Run run = new Run("sales.rpt"))
         {
@@ -184,7 +185,7 @@ public class RepointingTests
     }
 
     [Fact]
-    public void J10_SetupDocumentODBCDataSource_TracesEachStep()
+    public void SetupDocumentODBCDataSource_TracesEachStep()
     {
         using (Run run = new Run("sales.rpt"))
         using (StringWriter trace = new StringWriter())
@@ -213,7 +214,7 @@ public class RepointingTests
     }
 
     [Fact]
-    public void J11_SetupDocumentODBCDataSourceSql_MovesOnlyDocumentSubreports()
+    public void SetupDocumentODBCDataSourceSql_MovesOnlyDocumentSubreports()
     {
         using (Run run = new Run("documents.rpt"))
         {
@@ -229,7 +230,7 @@ public class RepointingTests
     }
 
     [Fact]
-    public void J12_SetupReportSQLDataSource_RepointsOverOleDbAndRestoresSubreportLinks()
+    public void SetupReportSQLDataSource_RepointsOverOleDbAndRestoresSubreportLinks()
     {
         using (Run run = new Run("sales.rpt"))
         {
@@ -249,7 +250,7 @@ public class RepointingTests
     }
 
     [Fact]
-    public void J13_LogonReport_LogsMainReportAndSubreportsOn()
+    public void LogonReport_LogsMainReportAndSubreportsOn()
     {
         ReportDocument doc = new ReportDocument();
         doc.Load(Path.Combine(Data, "sales.rpt"));
@@ -261,7 +262,7 @@ public class RepointingTests
     }
 
     [Fact]
-    public void J14_AfterJ9_SerializedJoinsNameTheUsersAliases()
+    public void SerializeTableLinksToXML_AfterSetupReportODBCDataSource_NamesTheUsersAliases()
     {
         using (Run run = new Run("sales.rpt"))
         {
