@@ -159,9 +159,9 @@ namespace ZENVIVIK
                         string SqlQuery = "ALTER DATABASE " + QuoteSqlName(SRSDatabaseName) + " COLLATE " + SYSpropcollation;
                         // ALTER DATABASE COLLATE needs exclusive access, so other sessions are
                         // rolled back first, and multi-user mode is restored afterwards.
-                        string SqlQueryA = "ALTER DATABASE " + QuoteSqlName(SRSDatabaseName) + " SET SINGLE_USER WITH ROLLBACK IMMEDIATE";
-                        string SqlQueryB = "ALTER DATABASE " + QuoteSqlName(SRSDatabaseName) + " SET MULTI_USER WITH ROLLBACK IMMEDIATE";
-                        using (SqlCommand SqlInsert = new SqlCommand(SqlQueryA, SQLConnection))
+                        string SingleUserQuery = "ALTER DATABASE " + QuoteSqlName(SRSDatabaseName) + " SET SINGLE_USER WITH ROLLBACK IMMEDIATE";
+                        string MultiUserQuery = "ALTER DATABASE " + QuoteSqlName(SRSDatabaseName) + " SET MULTI_USER WITH ROLLBACK IMMEDIATE";
+                        using (SqlCommand SqlInsert = new SqlCommand(SingleUserQuery, SQLConnection))
                         {
 
                             SqlInsert.ExecuteScalar();
@@ -177,7 +177,7 @@ namespace ZENVIVIK
                         }
                         finally
                         {
-                            using (SqlCommand SqlInsert = new SqlCommand(SqlQueryB, SQLConnection))
+                            using (SqlCommand SqlInsert = new SqlCommand(MultiUserQuery, SQLConnection))
                             {
 
                                 SqlInsert.ExecuteScalar();

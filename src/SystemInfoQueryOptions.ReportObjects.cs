@@ -191,7 +191,7 @@ namespace ZENVIVIK
                 bool Append = false;
                 System.Drawing.Font fn = null; System.Drawing.Color c;
                 string[] FormulaName = null; string[] FormulaName2 = null;
-                TextObject _rsTextObject2 = null; TextObject _TextObject = null;
+                TextObject _newTextObject = null; TextObject _TextObject = null;
 
                 Paragraph _rasParagraph = null;
                 ParagraphFieldElement _ParagraphFieldElement = null;
@@ -208,8 +208,8 @@ namespace ZENVIVIK
  
                 // A full clone keeps the object's own properties. Only its paragraphs are cleared
                 // and rebuilt from the source paragraphs.
-                _rsTextObject2 = (TextObject)_TextObject.Clone(true);
-                _rsTextObject2.Paragraphs.RemoveAll(); 
+                _newTextObject = (TextObject)_TextObject.Clone(true);
+                _newTextObject.Paragraphs.RemoveAll(); 
                 // Each source paragraph yields at most one new paragraph. A paragraph whose
                 // elements give no text and no kept field is dropped, because Append stays false.
                 for (int _Paragraph = 0; _Paragraph < _TextObject.Paragraphs.Count; _Paragraph++)
@@ -325,22 +325,22 @@ namespace ZENVIVIK
                     }
                     // The paragraph-level text format of the source is copied onto the rebuilt
                     // object on every paragraph pass.
-                    _rsTextObject2.TextObjectFormat = _TextObject.TextObjectFormat;
+                    _newTextObject.TextObjectFormat = _TextObject.TextObjectFormat;
                     if (Append)
                     {
-                        _rsTextObject2.Paragraphs.Add(_rasParagraph);
+                        _newTextObject.Paragraphs.Add(_rasParagraph);
                     }
                     Append = false;
                     _rasParagraph = null;
                 }
             
-                _rsTextObject2.Format.HorizontalAlignment = _TextObject.Format.HorizontalAlignment;
+                _newTextObject.Format.HorizontalAlignment = _TextObject.Format.HorizontalAlignment;
                 // The original report-definition format is held before Modify, because its
                 // alignment is mapped onto the engine object after the replacement.
                 ObjectFormat _rasObjectFormat = _rasTextObject.Format;
                 // Modify swaps the rebuilt clone in for the original object in the report
                 // definition.
-                RCD.ReportDefController.ReportObjectController.Modify(_TextObject, _rsTextObject2);
+                RCD.ReportDefController.ReportObjectController.Modify(_TextObject, _newTextObject);
 
                 // Converts the held alignment to the engine enum. Unlisted values leave the engine
                 // alignment unchanged.

@@ -22,9 +22,9 @@ namespace ZENVIVIK
             {
                 String[] FormulaName = null;
                 string transText;
-                ParagraphTextElement rasParagraphTextElement2 = null;
-                TextObject rasTextObject2 = new TextObjectClass();
-                Paragraph rasParagraph2 = null;
+                ParagraphTextElement rasParagraphTextElement = null;
+                TextObject rasTextObject = new TextObjectClass();
+                Paragraph rasParagraph = null;
                 CrystalDecisions.CrystalReports.Engine.TextObject crTextObject = null;
                 System.Drawing.Font crSubRptFont = null;
                 System.Drawing.Color crSubRptColor;
@@ -49,38 +49,38 @@ namespace ZENVIVIK
                     rasObjectController.Remove(rasFieldObject);
 
                     //Create replacement
-                    rasTextObject2.Paragraphs.RemoveAll();
-                    rasParagraphTextElement2 = new ParagraphTextElementClass();
+                    rasTextObject.Paragraphs.RemoveAll();
+                    rasParagraphTextElement = new ParagraphTextElementClass();
                     // A key missing from SystemInformation leaves transText null, so the new text
                     // element gets null text.
                     SystemInformation.TryGetValue(FormulaName[1], out transText);
-                    rasParagraphTextElement2.Text = transText;
+                    rasParagraphTextElement.Text = transText;
 
-                    rasParagraph2 = new ParagraphClass();
-                    rasParagraph2.ParagraphElements.Add(rasParagraphTextElement2);
+                    rasParagraph = new ParagraphClass();
+                    rasParagraph.ParagraphElements.Add(rasParagraphTextElement);
 
-                    rasTextObject2.Paragraphs.Add(rasParagraph2);
+                    rasTextObject.Paragraphs.Add(rasParagraph);
                     // The replacement reuses the field's name so the engine object can be found
                     // again under the same key below.
-                    rasTextObject2.Name = rasFieldObject.Name;
+                    rasTextObject.Name = rasFieldObject.Name;
 
-                    rasTextObject2.Left = rasFieldObject.Left;
-                    rasTextObject2.Width = rasFieldObject.Width;
-                    rasTextObject2.Format = rasFieldObject.Format;
-                    rasTextObject2.Height = rasFieldObject.Height;
-                    rasTextObject2.Top = rasFieldObject.Top;
+                    rasTextObject.Left = rasFieldObject.Left;
+                    rasTextObject.Width = rasFieldObject.Width;
+                    rasTextObject.Format = rasFieldObject.Format;
+                    rasTextObject.Height = rasFieldObject.Height;
+                    rasTextObject.Top = rasFieldObject.Top;
 
                     // The format is forced to centre here, and the switch below then sets the
                     // engine alignment back from the original field's alignment.
-                    rasTextObject2.Format.HorizontalAlignment = CrAlignmentEnum.crAlignmentHorizontalCenter;
+                    rasTextObject.Format.HorizontalAlignment = CrAlignmentEnum.crAlignmentHorizontalCenter;
 
                     // The new object must go into the section the field came from, found by name
                     // in this subreport's definition.
                     Section rasSubSection = RCD.SubreportController.GetSubreport(subRptName).ReportDefController.ReportDefinition.FindSectionByName(rasFieldObject.SectionName);
-                    rasObjectController.Add(rasTextObject2, rasSubSection, 0);
+                    rasObjectController.Add(rasTextObject, rasSubSection, 0);
                     // The engine object is looked up after Add; font and colour can only be
                     // applied through this view, not through the RAS text object.
-                    crTextObject = (CrystalDecisions.CrystalReports.Engine.TextObject)_ReportDocument.Subreports[subRptName].ReportDefinition.ReportObjects[rasTextObject2.Name];
+                    crTextObject = (CrystalDecisions.CrystalReports.Engine.TextObject)_ReportDocument.Subreports[subRptName].ReportDefinition.ReportObjects[rasTextObject.Name];
 
                     // Maps the RAS alignment enum to the engine one member by member; any value
                     // not listed keeps the alignment set above.
